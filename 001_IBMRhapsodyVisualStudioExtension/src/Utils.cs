@@ -47,8 +47,8 @@ namespace IBM.Rhapsody.VisualStudioExtension
             return FindByProject(rhapsodyFactory, document?.Project);
         }
         /// <summary>
-        /// Never empty: C and C++ projects give C++ then C, C# gives CSHARP, anything else gives
-        /// UNDEFINED.
+        /// Never empty: C and C++ projects give C++ then C, C# gives CSharp, anything else gives
+        /// Unknown.
         /// </summary>
         public static RhapsodyLanguage[] RhapsodyLangs(this IProject project)
         {
@@ -56,13 +56,13 @@ namespace IBM.Rhapsody.VisualStudioExtension
 
             if (project.IsCOrCppProject())
             {
-                langList.Add(RhapsodyLanguage.C_PLUS_PLUS);
+                langList.Add(RhapsodyLanguage.Cpp);
                 langList.Add(RhapsodyLanguage.C);
             }
             else if (project.IsCSharpProject())
-                langList.Add(RhapsodyLanguage.CSHARP);
+                langList.Add(RhapsodyLanguage.CSharp);
             else
-                langList.Add(RhapsodyLanguage.UNDEFINED);
+                langList.Add(RhapsodyLanguage.Unknown);
 
             return langList.ToArray();
         }
@@ -175,18 +175,18 @@ namespace IBM.Rhapsody.VisualStudioExtension
         {
             switch (language)
             {
-                case RhapsodyLanguage.CSHARP:
-                    return VsRhapsodyLangauge.CSHARP;
+                case RhapsodyLanguage.CSharp:
+                    return VsRhapsodyLangauge.CSharp;
                 case RhapsodyLanguage.C:
                     return VsRhapsodyLangauge.C;
-                case RhapsodyLanguage.C_PLUS_PLUS:
-                    return VsRhapsodyLangauge.CPP;
-                case RhapsodyLanguage.JAVA:
-                    return VsRhapsodyLangauge.JAVA;
-                case RhapsodyLanguage.ADA:
-                    return VsRhapsodyLangauge.ADA;
-                case RhapsodyLanguage.UNDEFINED:
-                    return VsRhapsodyLangauge.UNKNOWN;
+                case RhapsodyLanguage.Cpp:
+                    return VsRhapsodyLangauge.Cpp;
+                case RhapsodyLanguage.Java:
+                    return VsRhapsodyLangauge.Java;
+                case RhapsodyLanguage.Ada:
+                    return VsRhapsodyLangauge.Ada;
+                case RhapsodyLanguage.Unknown:
+                    return VsRhapsodyLangauge.Unknown;
                 default:
                     throw new InvalidCastException("Unknown language :" + language.ToString());
             }
@@ -195,18 +195,18 @@ namespace IBM.Rhapsody.VisualStudioExtension
         {
             switch (language)
             {
-                case VsRhapsodyLangauge.CSHARP:
-                    return RhapsodyLanguage.CSHARP;
+                case VsRhapsodyLangauge.CSharp:
+                    return RhapsodyLanguage.CSharp;
                 case VsRhapsodyLangauge.C:
                     return RhapsodyLanguage.C;
-                case VsRhapsodyLangauge.CPP:
-                    return RhapsodyLanguage.C_PLUS_PLUS;
-                case VsRhapsodyLangauge.JAVA:
-                    return RhapsodyLanguage.JAVA;
-                case VsRhapsodyLangauge.ADA:
-                    return RhapsodyLanguage.ADA;
-                case VsRhapsodyLangauge.UNKNOWN:
-                    return RhapsodyLanguage.UNDEFINED;
+                case VsRhapsodyLangauge.Cpp:
+                    return RhapsodyLanguage.Cpp;
+                case VsRhapsodyLangauge.Java:
+                    return RhapsodyLanguage.Java;
+                case VsRhapsodyLangauge.Ada:
+                    return RhapsodyLanguage.Ada;
+                case VsRhapsodyLangauge.Unknown:
+                    return RhapsodyLanguage.Unknown;
                 default:
                     throw new InvalidCastException("Unknown language :" + language.ToString());
             }

@@ -170,7 +170,7 @@ namespace IBM.Rhapsody.VisualStudioExtension
 				}
 				else
 				{
-					Thread.Sleep(100);
+					System.Threading.Thread.Sleep(100);
 				}
 			}
 
@@ -681,7 +681,7 @@ namespace IBM.Rhapsody.VisualStudioExtension
 				}
 				else
 				{
-					Thread.Sleep(1);
+					System.Threading.Thread.Sleep(1);
 				}
 			}
 

@@ -89,6 +89,7 @@ namespace IBM.Rhapsody.VisualStudioExtension
                 ExportToRhapsodyCommand.Initialize(this, extension, userNotification);
                 ExportProjectToRhapsodyCommand.Initialize(this, extension, userNotification);
                 ExportToRhapsodyManuallyCommand.Initialize(this, extension, userNotification);
+                ExportProjectToRhapsodyManuallyCommand.Initialize(this, extension, userNotification);
                 ExportSolutionToRhapsodyCommand.Initialize(this, extension, userNotification);
                 RhapsodyConfigurationComboCommand.Initialize(this, extension, userNotification);
                 OpenRhapsodyModelCommand.Initialize(this, extension, userNotification);

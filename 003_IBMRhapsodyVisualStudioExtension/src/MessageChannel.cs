@@ -1,4 +1,3 @@
-using Check;
 using rhapsody2;
 using System;
 using System.Collections.Generic;

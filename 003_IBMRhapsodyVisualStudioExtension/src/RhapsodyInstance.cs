@@ -115,7 +115,7 @@ namespace IBM.Rhapsody.VisualStudioExtension.RhapsodyManagement
                         // property actually read has the "CPP_" prefix.
                         if (value.NotWhitespace())
                         {
-                            SpecificationExtensions = value.SplitNotEmpty(',').Select(x => (x.StartsWith(".") ? string.Empty : ".") + x.ToLower()).ToArray();
+                            SpecificationExtensions = value.SplitNoEmpty(',').Select(x => (x.StartsWith(".") ? string.Empty : ".") + x.ToLower()).ToArray();
                         }
                         else
                         {
@@ -126,7 +126,7 @@ namespace IBM.Rhapsody.VisualStudioExtension.RhapsodyManagement
                         value = getLanguageProperty(rhpConfig, PROPERTY_RE_MAIN_IMPL_EXTENSIONS);
                         if (value.NotWhitespace())
                         {
-                            ImplementationExtensions = value.SplitNotEmpty(',').Select(x => (x.StartsWith(".") ? string.Empty : ".") + x.ToLower()).ToArray();
+                            ImplementationExtensions = value.SplitNoEmpty(',').Select(x => (x.StartsWith(".") ? string.Empty : ".") + x.ToLower()).ToArray();
                         }
                         else
                         {
@@ -822,7 +822,7 @@ namespace IBM.Rhapsody.VisualStudioExtension.RhapsodyManagement
                             response.ConfigurationFullName = getConfigurationFullName(rhpConfig);
                             // The model path is reported relative to the IDE project directory
                             // where possible.
-                            response.RelativeOrAbsoluteModelPath = Extensions.GetRelativePath(projectCWD, getActiveProjectFullPath());
+                            response.RelativeOrAbsoluteModelPath = VisualStudioManagement.VisualStudioFile.GetRelativePath(projectCWD, getActiveProjectFullPath());
                             return response;
                         }
                     }
@@ -891,7 +891,7 @@ namespace IBM.Rhapsody.VisualStudioExtension.RhapsodyManagement
                             var response = new ConnectionResponse();
                             response.ConfigurationGuid = rhpConfig.GUID;
                             response.ConfigurationFullName = getConfigurationFullName(rhpConfig);
-                            response.RelativeOrAbsoluteModelPath = Extensions.GetRelativePath(projectCWD, getActiveProjectFullPath());
+                            response.RelativeOrAbsoluteModelPath = VisualStudioManagement.VisualStudioFile.GetRelativePath(projectCWD, getActiveProjectFullPath());
                             return response;
                         }
                     }
@@ -1013,7 +1013,7 @@ namespace IBM.Rhapsody.VisualStudioExtension.RhapsodyManagement
                         envVal = getProperty(config, PROPERTY_VS_CLEAN_ON_DISCONNECT);
                         // An empty property value counts as "True", so tags are cleared unless the
                         // property explicitly says otherwise.
-                        if (envVal.IsEmpty() || envVal.EqualCaseInsensitive(PROPERTY_VALUE_TRUE))
+                        if (envVal.IsEmpty() || envVal.CompareCaseInsensitive(PROPERTY_VALUE_TRUE))
                         {
                             logger.Trace($"Clearing active configuration tags IDEName, {TAG_IDE_PROJECT}, {TAG_IDE_WORKSPACE}, {TAG_IDE_SOLUTION}");
                             RPTag tag = null;
@@ -1159,7 +1159,7 @@ namespace IBM.Rhapsody.VisualStudioExtension.RhapsodyManagement
                             if (cfg != null)
                             {
                                 string value = getLanguageProperty(cfg, PROPERTY_RE_VISUALIZATION);
-                                if (value.NotEmpty() && value.EqualCaseInsensitive(PROPERTY_VALUE_TRUE))
+                                if (value.NotEmpty() && value.CompareCaseInsensitive(PROPERTY_VALUE_TRUE))
                                 {
                                     // it is a visualization project, code generation is not applicable
                                     return false;
@@ -1217,13 +1217,13 @@ namespace IBM.Rhapsody.VisualStudioExtension.RhapsodyManagement
                         var filesToRoundtrip = newFiles.Where(x => !generatedFilesSet.Contains(x.ToLower())).ToArray();
                         if (filesToRoundtrip.Length > 0)
                         {
-                            commands.RoundtripFiles(configGuid: config, backupOriginalFiles: true, filesToRoundtrip);
+                            commands.RoundtripFiles(configGuid: config, newFiles: true, filesToRoundtrip);
                         }
 
                         filesToRoundtrip = existingFiles.Where(x => generatedFilesSet.Contains(x.ToLower())).ToArray();
                         if (filesToRoundtrip.Length > 0)
                         {
-                            commands.RoundtripFiles(configGuid: config, backupOriginalFiles: false, filesToRoundtrip);
+                            commands.RoundtripFiles(configGuid: config, newFiles: false, filesToRoundtrip);
                         }
                     }
 
@@ -1359,7 +1359,7 @@ namespace IBM.Rhapsody.VisualStudioExtension.RhapsodyManagement
                     if (config != null)
                     {
                         string value = getProperty(config, PROPERTY_VS_CLEAN_ON_DISCONNECT);
-                        return value.IsEmpty() || value.EqualCaseInsensitive(PROPERTY_VALUE_TRUE);
+                        return value.IsEmpty() || value.CompareCaseInsensitive(PROPERTY_VALUE_TRUE);
                     }
                 }
                 catch (Exception ex)
@@ -2011,7 +2011,7 @@ namespace IBM.Rhapsody.VisualStudioExtension.RhapsodyManagement
             envVar = getProperty(cfg, PROPERTY_VS_OVERRIDE_ON_CONNECT);
 
             // Empty counts as true, the same as for the clean-on-disconnect property.
-            return envVar.IsEmpty() || envVar.EqualCaseInsensitive(PROPERTY_VALUE_TRUE);
+            return envVar.IsEmpty() || envVar.CompareCaseInsensitive(PROPERTY_VALUE_TRUE);
         }
 
         void connectCorCpp(IRPConfiguration cfg, CorCppConnectionRequest request)

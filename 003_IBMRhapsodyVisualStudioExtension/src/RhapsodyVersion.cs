@@ -1,4 +1,3 @@
-using Check;
 using System;
 using System.Collections.Generic;
 using System.Text;

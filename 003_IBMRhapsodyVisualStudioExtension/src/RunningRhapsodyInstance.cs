@@ -1,4 +1,3 @@
-using Check;
 using rhapsody2;
 using System;
 
@@ -23,7 +22,7 @@ namespace IBM.Rhapsody.VisualStudioExtension.RhapsodyManagement
         public static bool TryParse(string displayName, out RunningRhapsodyInstance instance)
         {
             instance = null;
-            String[] parts = displayName.SplitNotEmpty(new char[] { '.', ':' });
+            String[] parts = displayName.SplitNoEmpty(new char[] { '.', ':' });
             if (parts.Length != 7 && parts.Length != 6)
                 return false;
 

@@ -39,7 +39,7 @@ namespace IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement
 			if(project != null)
 				if(project.Globals != null)
 					if(project.Globals.get_VariableExists(name))
-						guid = project.Globals.get_VariableValue(name) as string;
+						guid = project.Globals[name] as string;
 			return guid;
 		}
 
@@ -54,7 +54,7 @@ namespace IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement
 					if(project.Globals.get_VariableExists(name))
 					{
 						logger.Trace(string.Format("Removing project setting {0}.{1}", project.Name, name));
-						project.Globals.set_VariableValue(name, "");
+						project.Globals[name] = "";
 						project.Globals.set_VariablePersists(name, false);
 					}
 		}
@@ -70,16 +70,16 @@ namespace IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement
 				{
 					if(project.Globals.get_VariableExists(name))
 					{
-						if((string)project.Globals.get_VariableValue(name) != value)
+						if((string)project.Globals[name] != value)
 						{
 							logger.Trace(string.Format("Updating project setting {0}.{1} = '{2}'", project.Name, name, value));
-							project.Globals.set_VariableValue(name, value);
+							project.Globals[name] = value;
 						}
 					}
 					else
 					{
 						logger.Trace(string.Format("Adding project setting {0}.{1} = '{2}'", project.Name, name, value));
-						project.Globals.set_VariableValue(name, value);
+						project.Globals[name] = value;
 						project.Globals.set_VariablePersists(name, true);
 					}
 				}

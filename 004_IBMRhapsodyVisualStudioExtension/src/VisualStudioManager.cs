@@ -91,7 +91,7 @@ namespace IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement
                  !statusText.EndsWith("project creation successful.") &&
                  sw.Elapsed.TotalSeconds < 120d)
           {
-            Thread.Sleep(100);
+            System.Threading.Thread.Sleep(100);
             statusText = app.StatusBar.Text;
           }
           sw.Stop();
@@ -802,7 +802,7 @@ namespace IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement
     private static bool setPreprocessorDefinitions(VCCLCompilerTool tool, string[] current, string[] newDefs)
     {
       List<String> newVS = new List<string>();
-      var vsDefs = Utils.SplitNoEmpty(tool.PreprocessorDefinitions, ';');
+      var vsDefs = ExtensionUtils.SplitNoEmpty(tool.PreprocessorDefinitions, ';');
 
       // Drops entries listed in current, keeps the rest, then appends newDefs as given without
       // removing duplicates.
@@ -875,7 +875,7 @@ namespace IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement
                   tool.AdditionalIncludeDirectories = string.Join(";", x);
                 }
 
-                updateVsSetting(Utils.SplitNoEmpty(tool.AdditionalIncludeDirectories, ';'),
+                updateVsSetting(ExtensionUtils.SplitNoEmpty(tool.AdditionalIncludeDirectories, ';'),
                   data.AdditionalIncludeDirectories,
                   additionalIncludes,
                   setAdditionalIncludeDirectories);
@@ -889,7 +889,7 @@ namespace IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement
                   tool.PreprocessorDefinitions = string.Join(";", x);
                 }
 
-                updateVsSetting(Utils.SplitNoEmpty(tool.PreprocessorDefinitions, ';'),
+                updateVsSetting(ExtensionUtils.SplitNoEmpty(tool.PreprocessorDefinitions, ';'),
                   data.PreprocessorDefinitions,
                   preprocessorDefs,
                   setPredefTable);
@@ -924,7 +924,7 @@ namespace IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement
                     linkerTool.AdditionalLibraryDirectories = string.Join(";", x);
                   }
 
-                  updateVsSetting(Utils.SplitNoEmpty(linkerTool.AdditionalLibraryDirectories, ';'),
+                  updateVsSetting(ExtensionUtils.SplitNoEmpty(linkerTool.AdditionalLibraryDirectories, ';'),
                     data.AdditionalLibraryDirectories,
                     additionalLibraryDirectories,
                     setAdditionalLibraryDirectories);
@@ -937,7 +937,7 @@ namespace IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement
 
                   // Linker dependencies are space separated, unlike the semicolon separated
                   // directory and definition lists.
-                  updateVsSetting(Utils.SplitNoEmpty(linkerTool.AdditionalDependencies, ' '),
+                  updateVsSetting(ExtensionUtils.SplitNoEmpty(linkerTool.AdditionalDependencies, ' '),
                     data.AdditionalDependencies,
                     additionalDependencies,
                     setAdditionalDependenciesTable);
@@ -1319,7 +1319,7 @@ namespace IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement
         // filter the include directories, as usually Visual Studio includes many default directories, which
         // affect evaluation a lot. Perhaps can be removed filtering, but it can break the order of the
         // including directories. In Rhapsody the directories order is very important!
-        foreach (string s in Utils.SplitNoEmpty(platform.IncludeDirectories, ';'))
+        foreach (string s in ExtensionUtils.SplitNoEmpty(platform.IncludeDirectories, ';'))
         {
           // filter out configuration variables that should be already evaluated
           if (s.Contains("$(VCInstallDir)") || s.Contains("$(FrameworkSDKDir)") || s.Contains("$(WindowsSdkDir)"))
@@ -1336,7 +1336,7 @@ namespace IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement
         var includeDirsRaw = (platform.Evaluate(tool.AdditionalIncludeDirectories) + ";" + evaluatedPlatformIncludeDirectories)
           .TrimStart(';').TrimEnd(';').Trim();
         // Empty and whitespace-only entries from the join are dropped.
-        return Utils.SplitNoEmpty(includeDirsRaw, ';').Where(x => Utils.NotWhitespace(x)).ToArray();
+        return ExtensionUtils.SplitNoEmpty(includeDirsRaw, ';').Where(x => Utils.NotWhitespace(x)).ToArray();
       }
 
       return Array.Empty<string>();

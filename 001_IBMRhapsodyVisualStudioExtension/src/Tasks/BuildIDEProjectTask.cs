@@ -16,20 +16,20 @@ namespace IBM.Rhapsody.VisualStudioExtension.Tasks
             this.message = message.ThrowIfNull("message", "BuildIDEProjectTask");
         }
         /// <summary>
-        /// Unknown build types map to UNDEFINED instead of throwing.
+        /// Unknown build types map to Unknown instead of throwing.
         /// </summary>
         private VisualStudioBuildType ToVisualStudio(RhapsodyBuildType buildType)
         {
             switch (buildType)
             {
-                case RhapsodyBuildType.BUILD_ONLY:
-                    return VisualStudioBuildType.BUILD_PROJECT_ONLY;
-                case RhapsodyBuildType.BUILD:
-                    return VisualStudioBuildType.BUILD_PROJECT;
-                case RhapsodyBuildType.REBUILD:
-                    return VisualStudioBuildType.REBUILD_PROJECT;
+                case RhapsodyBuildType.Clean:
+                    return VisualStudioBuildType.Clean;
+                case RhapsodyBuildType.Full:
+                    return VisualStudioBuildType.Full;
+                case RhapsodyBuildType.Incremental:
+                    return VisualStudioBuildType.Incremental;
                 default:
-                    return VisualStudioBuildType.UNDEFINED;
+                    return VisualStudioBuildType.Unknown;
             }
 
         }

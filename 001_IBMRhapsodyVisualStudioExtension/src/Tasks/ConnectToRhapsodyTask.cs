@@ -398,7 +398,7 @@ namespace IBM.Rhapsody.VisualStudioExtension.Tasks
 					// Only the clear contradictions are reported, an executable against a library;
 					// any other build type or an unknown configuration type passes without a
 					// warning.
-					if ((Utils.CompareCaseInsensitive(configurationType,"library") && buildType == VsBuildTargetType.Executable) ||
+					if ((Utils.CompareCaseInsensitive(configurationType,"library") && buildType == VsBuildTargetType.Application) ||
 						(Utils.CompareCaseInsensitive(configurationType, "executable") && (buildType == VsBuildTargetType.StaticLibrary || buildType == VsBuildTargetType.DynamicLibrary)))
 					{
 						visualStudio.Logger.Warning($"Potential build settings mismatch: the Rhapsody component build type is set to '{configurationType}' while the current Visuals Studio configuration type is '{buildType.ToString()}'.");

@@ -184,7 +184,7 @@ namespace IBM.Rhapsody.VisualStudioExtension.Tasks
 					// handling rather than being restored to earlier values.
 					visualStudio.Logger.Trace($"Removing C/C++ build settings using from the project '{project.Name}'.");
 					var empty = new string[] {};
-					project.SetCppBuildSettings(empty, empty, VisualStudioCppExceptionHandling.EHDefault, empty, empty, empty);
+					project.SetCppBuildSettings(empty, empty, VisualStudioCppExceptionHandling.Unknown, empty, empty, empty);
 
 					// Generated files can only be removed while the project still holds its model
 					// data, so this must run before DisconnectFromRhapsody.

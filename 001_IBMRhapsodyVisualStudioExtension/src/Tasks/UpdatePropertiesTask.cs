@@ -136,13 +136,13 @@ namespace IBM.Rhapsody.VisualStudioExtension.Tasks
 			// /EHa is tested first so it wins when both flags are present.
 			if (message.CompilerFlags.Contains("/EHa"))
 			{
-				return VisualStudioCppExceptionHandling.Enabled;
+				return VisualStudioCppExceptionHandling.YesWithSEH;
 			}
 			if (message.CompilerFlags.Contains("/EHsc"))
 			{
-				return VisualStudioCppExceptionHandling.ByObject;
+				return VisualStudioCppExceptionHandling.Yes;
 			}
-			return VisualStudioCppExceptionHandling.Default;
+			return VisualStudioCppExceptionHandling.Unknown;
 		}
 
 		private static string[] getAdditionalIncludes(ConfigInfoMessage message, Macros macros)

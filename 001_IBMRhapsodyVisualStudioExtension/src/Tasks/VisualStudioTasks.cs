@@ -255,11 +255,11 @@ namespace IBM.Rhapsody.VisualStudioExtension.Tasks
         {
             string dataLang = data.RhapsodyLanguage;
             VsRhapsodyLangauge rl;
-            // A stored language is used only when it parses and is not RhpLangEmpty; otherwise
+            // A stored language is used only when it parses and is not Unknown; otherwise
             // languages are derived from the project.
             if (Utils.NotEmpty(dataLang)
                 && Enum.TryParse(dataLang, out rl)
-                && rl != VsRhapsodyLangauge.RhpLangEmpty)
+                && rl != VsRhapsodyLangauge.Unknown)
             {
                 return new[] { Utils.ToRhapsody(rl) };
             }

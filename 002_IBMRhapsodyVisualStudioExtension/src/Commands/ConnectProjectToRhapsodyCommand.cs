@@ -1,6 +1,5 @@
 using EnvDTE;
 using EnvDTE80;
-using IBM.Rhapsody.Interop;
 using Microsoft.VisualStudio.Shell;
 using System.ComponentModel.Design;
 

@@ -1,4 +1,3 @@
-using IBM.Rhapsody.Interop;
 using Microsoft.VisualStudio.Shell;
 using System.ComponentModel.Design;
 using System.Linq;

@@ -1,5 +1,4 @@
 using EnvDTE;
-using IBM.Rhapsody.Interop;
 using Microsoft.VisualStudio.Shell;
 using System.ComponentModel.Design;
 

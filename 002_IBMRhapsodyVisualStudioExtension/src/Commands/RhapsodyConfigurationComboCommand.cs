@@ -1,4 +1,3 @@
-using IBM.Rhapsody.Interop;
 using Microsoft.VisualStudio.Shell;
 
 namespace IBM.Rhapsody.VisualStudioExtension.Commands
