@@ -43,7 +43,8 @@ namespace StandIns
             try
             {
                 object result = method.Invoke(target, args);
-                return new ReturnMessage(Wrap(result), args, args.Length, call.LogicalCallContext, call);
+                object[] outArgs = args.Select(Wrap).ToArray();
+                return new ReturnMessage(Wrap(result), outArgs, outArgs.Length, call.LogicalCallContext, call);
             }
             catch (TargetInvocationException ex)
             {

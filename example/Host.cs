@@ -1,0 +1,175 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Windows.Forms;
+using Microsoft.VisualStudio.Shell;
+using VisualStudioStandIn;
+
+namespace Example
+{
+    /// <summary>
+    /// Visual Studio's part: a UI thread with a message loop, the stand-in Visual Studio with its
+    /// main window, and the extension's package loaded and sited in it. Execute carries out one user
+    /// action.
+    /// </summary>
+    public class Host : IDisposable
+    {
+        private readonly Thread uiThread;
+        private Form mainForm;
+        private VisualStudio vs;
+        private Package package;
+        private bool disposed;
+
+        /// <summary>Set once Visual Studio has quit.</summary>
+        public bool Quit { get; private set; }
+
+        /// <summary>Raised after Visual Studio has quit and the package is disposed.</summary>
+        public event Action Exited;
+
+        /// <param name="output">Where Visual Studio and Rhapsody show what they do.</param>
+        /// <param name="solution">The solution to open at the start, if any.</param>
+        /// <param name="settingsFolder">Where the user's options are kept; by default in the user's application data.</param>
+        public Host(TextWriter output, string solution = null, string settingsFolder = null)
+        {
+            output = TextWriter.Synchronized(output);
+            VisualStudio.Output = output;
+            RhapsodyStandIn.Application.Output = output;
+            DialogPage.SettingsFolder = settingsFolder ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "VisualStudioStandIn");
+            var started = new ManualResetEventSlim();
+            Exception failure = null;
+            uiThread = new Thread(() =>
+            {
+                try
+                {
+                    mainForm = new Form { Text = "Visual Studio", Width = 800, Height = 600 };
+                    mainForm.CreateControl();
+                    vs = new VisualStudio(mainForm);
+                    vs.Quitting += () => ThreadPool.QueueUserWorkItem(x => Dispose());
+                    mainForm.Show();
+                    // Visual Studio finds the package by its registered type, and its command table beside it.
+                    Type type = Type.GetType("IBM.Rhapsody.VisualStudioExtension.VSPackage, IBM.Rhapsody.VisualStudioExtension", true);
+                    package = (Package)Activator.CreateInstance(type);
+                    string commandTable = Path.Combine(Path.GetDirectoryName(type.Assembly.Location), "VSPackage.vsct");
+                    vs.LoadPackage(package, commandTable);
+                    if (solution != null)
+                        vs.OpenSolution(solution);
+                }
+                catch (Exception ex)
+                {
+                    failure = ex;
+                }
+                started.Set();
+                if (failure == null)
+                    Application.Run(mainForm);
+            });
+            uiThread.SetApartmentState(ApartmentState.STA);
+            uiThread.Start();
+            started.Wait();
+            if (failure != null)
+                System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(failure).Throw();
+        }
+
+        public VisualStudio VisualStudio => vs;
+
+        /// <summary>
+        /// Carries out one user action:
+        ///   open &lt;sln&gt;, close, select &lt;project&gt;..., select-files &lt;path&gt;..., edit &lt;file&gt; [line],
+        ///   save &lt;file&gt;, close-doc &lt;file&gt;, add-file &lt;project&gt; &lt;path&gt;, remove-file &lt;project&gt; &lt;path&gt;,
+        ///   rename-project &lt;old&gt; &lt;new&gt;, remove-project &lt;name&gt;, activate, menu &lt;command&gt; [item],
+        ///   list &lt;dynamic list&gt;, combo &lt;name&gt; [value], answer &lt;button&gt;, check &lt;text&gt;,
+        ///   uncheck &lt;text&gt;, choose &lt;item&gt;, show &lt;project&gt;, options &lt;name&gt; &lt;value&gt;, sleep &lt;ms&gt;, quit.
+        /// Words with spaces go in double quotes. The action runs on the UI thread; Execute returns
+        /// when it is done, or when it waits for the user's answer to a message box or dialog.
+        /// </summary>
+        public void Execute(string line)
+        {
+            string[] words = Regex.Matches(line, "\"([^\"]*)\"|(\\S+)").Cast<Match>().Select(x => x.Groups[1].Success ? x.Groups[1].Value : x.Groups[2].Value).ToArray();
+            if (words.Length == 0 || words[0].StartsWith("#"))
+                return;
+            string verb = words[0];
+            string[] args = words.Skip(1).ToArray();
+            switch (verb)
+            {
+                case "answer": vs.Answer(string.Join(" ", args)); return;
+                case "check": vs.Check(string.Join(" ", args), true); return;
+                case "uncheck": vs.Check(string.Join(" ", args), false); return;
+                case "choose": vs.Choose(string.Join(" ", args)); return;
+                case "sleep": Thread.Sleep(int.Parse(args[0])); return;
+                case "quit": Dispose(); return;
+            }
+            Action action = Action(verb, args);
+            if (action == null)
+            {
+                VisualStudio.Output.WriteLine($"Unknown action: {line}");
+                return;
+            }
+            var done = new ManualResetEventSlim();
+            mainForm.BeginInvoke((MethodInvoker)(() =>
+            {
+                try
+                {
+                    action();
+                }
+                catch (Exception ex)
+                {
+                    VisualStudio.Output.WriteLine($"Failed: {(ex is System.Reflection.TargetInvocationException ? ex.InnerException : ex).Message}");
+                }
+                finally
+                {
+                    done.Set();
+                }
+            }));
+            while (!done.Wait(50) && !vs.AwaitsUser)
+            {
+            }
+        }
+
+        private Action Action(string verb, string[] args)
+        {
+            switch (verb)
+            {
+                case "open": return () => vs.OpenSolution(args[0]);
+                case "close": return () => vs.CloseSolution();
+                case "select": return () => vs.Select(args);
+                case "select-files": return () => vs.SelectFiles(args);
+                case "edit": return () => vs.Edit(args[0], args.Length > 1 ? int.Parse(args[1]) : 1);
+                case "save": return () => vs.Save(args[0]);
+                case "close-doc": return () => vs.CloseDocument(args[0]);
+                case "add-file": return () => vs.AddFile(args[0], args[1]);
+                case "remove-file": return () => vs.RemoveFile(args[0], args[1]);
+                case "rename-project": return () => vs.RenameProject(args[0], args[1]);
+                case "remove-project": return () => vs.RemoveProject(args[0]);
+                case "activate": return () => vs.Activate();
+                case "menu": return args.Length > 1 ? (Action)(() => vs.Menu(args[0], int.Parse(args[1]))) : () => vs.Menu(args[0]);
+                case "list": return () => vs.List(args[0]);
+                case "combo": return () => vs.Combo(args[0], args.Length > 1 ? args[1] : null);
+                case "show": return () => vs.Show(args[0]);
+                case "options": return () => vs.Options(args[0], string.Join(" ", args.Skip(1)));
+                default: return null;
+            }
+        }
+
+        /// <summary>Quits Visual Studio: the package is disposed and the UI thread ends.</summary>
+        public void Dispose()
+        {
+            lock (this)
+            {
+                if (disposed)
+                    return;
+                disposed = true;
+            }
+            vs.EndOfInput();
+            mainForm.Invoke((MethodInvoker)(() =>
+            {
+                package.Dispose();
+                mainForm.Close();
+            }));
+            uiThread.Join();
+            Quit = true;
+            Exited?.Invoke();
+        }
+    }
+}
