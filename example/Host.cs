@@ -78,7 +78,7 @@ namespace Example
         /// Carries out one user action:
         ///   open &lt;sln&gt;, close, select &lt;project&gt;..., select-files &lt;path&gt;..., edit &lt;file&gt; [line],
         ///   save &lt;file&gt;, close-doc &lt;file&gt;, add-file &lt;project&gt; &lt;path&gt;, remove-file &lt;project&gt; &lt;path&gt;,
-        ///   rename-project &lt;old&gt; &lt;new&gt;, remove-project &lt;name&gt;, activate, menu &lt;command&gt; [item],
+        ///   rename-project &lt;old&gt; &lt;new&gt;, remove-project &lt;name&gt;, activate, menus, menu &lt;command&gt; [item],
         ///   list &lt;dynamic list&gt;, combo &lt;name&gt; [value], answer &lt;button&gt;, check &lt;text&gt;,
         ///   uncheck &lt;text&gt;, choose &lt;item&gt;, show &lt;project&gt;, options &lt;name&gt; &lt;value&gt;, sleep &lt;ms&gt;, quit.
         /// Words with spaces go in double quotes. The action runs on the UI thread; Execute returns
@@ -145,6 +145,7 @@ namespace Example
                 case "activate": return () => vs.Activate();
                 case "menu": return args.Length > 1 ? (Action)(() => vs.Menu(args[0], int.Parse(args[1]))) : () => vs.Menu(args[0]);
                 case "list": return () => vs.List(args[0]);
+                case "menus": return () => vs.Menus();
                 case "combo": return () => vs.Combo(args[0], args.Length > 1 ? args[1] : null);
                 case "show": return () => vs.Show(args[0]);
                 case "options": return () => vs.Options(args[0], string.Join(" ", args.Skip(1)));

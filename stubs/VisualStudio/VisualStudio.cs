@@ -223,6 +223,22 @@ namespace VisualStudioStandIn
                 command.Invoke(null);
         }
 
+        /// <summary>Opens the package's menus and toolbar: tells the state of each command, list and combo.</summary>
+        public void Menus()
+        {
+            foreach (CommandEntry entry in commands)
+            {
+                if (entry.Kind == "DynamicItemStart")
+                    List(entry.Name);
+                else
+                {
+                    OleMenuCommand command = entry.Find(entry.Id);
+                    int status = command.OleStatus;
+                    Print($"{entry.Text} ({entry.Name}): {(command.Enabled ? "enabled" : "disabled")}");
+                }
+            }
+        }
+
         /// <summary>Opens the menu of a dynamic list and tells its items.</summary>
         public void List(string name)
         {

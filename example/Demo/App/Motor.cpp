@@ -1,0 +1,5 @@
+#include "Motor.h"
+
+void Motor::start()
+{
+}

@@ -1,0 +1,8 @@
+#include "Motor.h"
+
+int main()
+{
+    Motor motor;
+    motor.start();
+    return 0;
+}

@@ -1,0 +1,6 @@
+#include "Lib.h"
+
+int twice(int value)
+{
+    return 2 * value;
+}

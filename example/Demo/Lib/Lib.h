@@ -1,0 +1,2 @@
+﻿// Lib – a library, saved with a byte order mark.
+int twice(int value);

@@ -1,0 +1,100 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Text;
+using Example;
+/// <summary>
+/// The example's session on a copy of example/Demo: Visual Studio with the package, the options
+/// given, and what the hosts print. Each Do starts a new stretch of output that WaitFor searches.
+/// </summary>
+public sealed class Session : IDisposable
+{
+    public readonly Output Output = new Output();
+    public readonly string Folder = Path.Combine(Path.GetTempPath(), "demo-" + Path.GetRandomFileName());
+    public readonly string Settings;
+    public Host Host { get; private set; }
+    private int mark;
+
+    public Session(bool open = true, string options = "OutputWindowLoggingLevel=Troubleshooting")
+    {
+        string demo = Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "example", "Demo");
+        foreach (string file in Directory.GetFiles(demo, "*", SearchOption.AllDirectories))
+        {
+            string copy = Path.Combine(Folder, file.Substring(demo.Length + 1));
+            Directory.CreateDirectory(Path.GetDirectoryName(copy));
+            System.IO.File.Copy(file, copy);
+        }
+        Settings = Path.Combine(Folder, "settings");
+        Directory.CreateDirectory(Settings);
+        System.IO.File.WriteAllText(Path.Combine(Settings, "IBM.Rhapsody.VisualStudioExtension.GeneralOptionsPageGrid.txt"), options.Replace(' ', '\n'));
+        Start(open);
+    }
+
+    public void Start(bool open = true)
+    {
+        mark = Output.Count;
+        Host = new Host(Output, open ? File("Demo.sln") : null, Settings);
+    }
+
+    /// <summary>A file of the copy.</summary>
+    public string File(string relativePath) => Path.Combine(Folder, relativePath);
+
+    public void Do(params string[] lines)
+    {
+        mark = Output.Count;
+        foreach (string line in lines)
+            Host.Execute(line);
+    }
+
+    /// <summary>The first line since the last Do that contains the text.</summary>
+    public string WaitFor(string text) => Wait.For(() => Output.Since(mark).FirstOrDefault(x => x.Contains(text)), $"'{text}' in:\n{string.Join("\n", Output.Since(mark))}");
+
+    /// <summary>Repeats a query, which changes nothing, until its output has the text.</summary>
+    public void Until(string line, string text) => Wait.Until(() => { Do(line); return Output.Since(mark).Any(x => x.Contains(text)); }, $"'{text}' after {line}:\n{string.Join("\n", Output.Since(mark))}");
+
+    public void Dispose()
+    {
+        Host.Dispose();
+        try
+        {
+            Directory.Delete(Folder, true);
+        }
+        catch (IOException)
+        {
+        }
+    }
+}
+
+/// <summary>The lines written, kept for the test.</summary>
+public class Output : TextWriter
+{
+    private readonly List<string> lines = new List<string>();
+    private readonly StringBuilder line = new StringBuilder();
+
+    public override Encoding Encoding => Encoding.UTF8;
+
+    public int Count
+    {
+        get { lock (lines) return lines.Count; }
+    }
+
+    public string[] Since(int index)
+    {
+        lock (lines) return lines.Skip(index).ToArray();
+    }
+
+    public override void Write(char value)
+    {
+        lock (lines)
+        {
+            if (value == '\n')
+            {
+                lines.Add(line.ToString().TrimEnd('\r'));
+                line.Clear();
+            }
+            else
+                line.Append(value);
+        }
+    }
+}
