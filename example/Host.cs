@@ -21,6 +21,7 @@ namespace Example
         private Form mainForm;
         private VisualStudio vs;
         private Package package;
+        private RhapsodyStandIn.Application rhapsody;
         private bool disposed;
 
         /// <summary>Set once Visual Studio has quit.</summary>
@@ -32,11 +33,16 @@ namespace Example
         /// <param name="output">Where Visual Studio and Rhapsody show what they do.</param>
         /// <param name="solution">The solution to open at the start, if any.</param>
         /// <param name="settingsFolder">Where the user's options are kept; by default in the user's application data.</param>
-        public Host(TextWriter output, string solution = null, string settingsFolder = null)
+        /// <param name="rhapsodyModel">A model to open in a Rhapsody started before Visual Studio, if any.</param>
+        public Host(TextWriter output, string solution = null, string settingsFolder = null, string rhapsodyModel = null)
         {
             output = TextWriter.Synchronized(output);
             VisualStudio.Output = output;
             RhapsodyStandIn.Application.Output = output;
+            StandIns.ComRuntime.Start(output);
+            RhapsodyStandIn.Server.Register();
+            if (rhapsodyModel != null)
+                RhapsodyStandIn.Server.Start().openProject(rhapsodyModel);
             DialogPage.SettingsFolder = settingsFolder ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "VisualStudioStandIn");
             var started = new ManualResetEventSlim();
             Exception failure = null;
@@ -47,7 +53,7 @@ namespace Example
                     mainForm = new Form { Text = "Visual Studio", Width = 800, Height = 600 };
                     mainForm.CreateControl();
                     vs = new VisualStudio(mainForm);
-                    vs.Quitting += () => ThreadPool.QueueUserWorkItem(x => Dispose());
+                    vs.Quitting += () => new Thread(Dispose).Start();
                     mainForm.Show();
                     // Visual Studio finds the package by its registered type, and its command table beside it.
                     Type type = Type.GetType("IBM.Rhapsody.VisualStudioExtension.VSPackage, IBM.Rhapsody.VisualStudioExtension", true);
@@ -80,7 +86,8 @@ namespace Example
         ///   save &lt;file&gt;, close-doc &lt;file&gt;, add-file &lt;project&gt; &lt;path&gt;, remove-file &lt;project&gt; &lt;path&gt;,
         ///   rename-project &lt;old&gt; &lt;new&gt;, remove-project &lt;name&gt;, activate, menus, menu &lt;command&gt; [item],
         ///   list &lt;dynamic list&gt;, combo &lt;name&gt; [value], answer &lt;button&gt;, check &lt;text&gt;,
-        ///   uncheck &lt;text&gt;, choose &lt;item&gt;, show &lt;project&gt;, options &lt;name&gt; &lt;value&gt;, sleep &lt;ms&gt;, quit.
+        ///   uncheck &lt;text&gt;, choose &lt;item&gt;, show &lt;project&gt;, options &lt;name&gt; &lt;value&gt;, sleep &lt;ms&gt;, quit,
+        ///   and Rhapsody's (see Rhapsody).
         /// Words with spaces go in double quotes. The action runs on the UI thread; Execute returns
         /// when it is done, or when it waits for the user's answer to a message box or dialog.
         /// </summary>
@@ -99,6 +106,7 @@ namespace Example
                 case "choose": vs.Choose(string.Join(" ", args)); return;
                 case "sleep": Thread.Sleep(int.Parse(args[0])); return;
                 case "quit": Dispose(); return;
+                case "rhapsody": Rhapsody(args); return;
             }
             Action action = Action(verb, args);
             if (action == null)
@@ -124,6 +132,49 @@ namespace Example
             }));
             while (!done.Wait(50) && !vs.AwaitsUser)
             {
+            }
+        }
+
+        /// <summary>
+        /// What Rhapsody's user does, in the latest Rhapsody started (or the one chosen with use):
+        ///   rhapsody start [language] [x64] [version] [deny], rhapsody use &lt;process&gt;,
+        ///   rhapsody open &lt;model&gt;, rhapsody send &lt;type&gt; [name=value]...,
+        ///   rhapsody notify &lt;type&gt; [argument]..., rhapsody generate, rhapsody show, rhapsody close.
+        /// Rhapsody runs apart from Visual Studio, so this runs on the input's thread.
+        /// </summary>
+        private void Rhapsody(string[] args)
+        {
+            try
+            {
+                string verb = args.FirstOrDefault();
+                string[] rest = args.Skip(1).ToArray();
+                if (verb == "start")
+                {
+                    rhapsody = RhapsodyStandIn.Server.Start(rest.FirstOrDefault(x => x != "x64" && x != "deny" && !char.IsDigit(x[0])) ?? "C++",
+                        rest.Contains("x64"), rest.FirstOrDefault(x => char.IsDigit(x[0])) ?? RhapsodyStandIn.Server.DefaultVersion, !rest.Contains("deny"));
+                    return;
+                }
+                if (verb == "use")
+                {
+                    rhapsody = RhapsodyStandIn.Server.Running.First(x => x.Id.Contains(":" + rest[0]));
+                    return;
+                }
+                RhapsodyStandIn.Application app = RhapsodyStandIn.Server.Running.Contains(rhapsody) ? rhapsody : RhapsodyStandIn.Server.Running.LastOrDefault()
+                    ?? throw new InvalidOperationException("No Rhapsody is running.");
+                switch (verb)
+                {
+                    case "open": app.openProject(rest[0]); break;
+                    case "send": app.Send(rest[0], rest.Skip(1).ToArray()); break;
+                    case "notify": app.Notify(rest[0], rest.Skip(1).ToArray()); break;
+                    case "generate": app.generate(); break;
+                    case "show": app.Show(); break;
+                    case "close": app.Close(); break;
+                    default: VisualStudio.Output.WriteLine($"Unknown Rhapsody action: {verb}"); break;
+                }
+            }
+            catch (Exception ex)
+            {
+                VisualStudio.Output.WriteLine($"Failed: {ex.Message}");
             }
         }
 
@@ -158,19 +209,20 @@ namespace Example
         {
             lock (this)
             {
-                if (disposed)
-                    return;
-                disposed = true;
+                if (!disposed)
+                {
+                    disposed = true;
+                    vs.EndOfInput();
+                    mainForm.Invoke((MethodInvoker)(() =>
+                    {
+                        package.Dispose();
+                        mainForm.Close();
+                    }));
+                    uiThread.Join();
+                    Quit = true;
+                    Exited?.Invoke();
+                }
             }
-            vs.EndOfInput();
-            mainForm.Invoke((MethodInvoker)(() =>
-            {
-                package.Dispose();
-                mainForm.Close();
-            }));
-            uiThread.Join();
-            Quit = true;
-            Exited?.Invoke();
         }
     }
 }

@@ -16,9 +16,10 @@ public sealed class Session : IDisposable
     public Host Host { get; private set; }
     private int mark;
 
-    public Session(bool open = true, string options = "OutputWindowLoggingLevel=Troubleshooting")
+    /// <param name="rhapsodyFirst">Starts Rhapsody with the model before Visual Studio.</param>
+    public Session(bool open = true, string options = "OutputWindowLoggingLevel=Troubleshooting", bool rhapsodyFirst = false)
     {
-        string demo = Path.Combine(AppContext.BaseDirectory, "..", "..", "..", "..", "example", "Demo");
+        string demo = Path.Combine(Path.GetDirectoryName(typeof(Session).Assembly.Location), "..", "..", "..", "..", "example", "Demo");
         foreach (string file in Directory.GetFiles(demo, "*", SearchOption.AllDirectories))
         {
             string copy = Path.Combine(Folder, file.Substring(demo.Length + 1));
@@ -28,13 +29,13 @@ public sealed class Session : IDisposable
         Settings = Path.Combine(Folder, "settings");
         Directory.CreateDirectory(Settings);
         System.IO.File.WriteAllText(Path.Combine(Settings, "IBM.Rhapsody.VisualStudioExtension.GeneralOptionsPageGrid.txt"), options.Replace(' ', '\n'));
-        Start(open);
+        Start(open, rhapsodyFirst);
     }
 
-    public void Start(bool open = true)
+    public void Start(bool open = true, bool rhapsodyFirst = false)
     {
         mark = Output.Count;
-        Host = new Host(Output, open ? File("Demo.sln") : null, Settings);
+        Host = new Host(Output, open ? File("Demo.sln") : null, Settings, rhapsodyFirst ? File("Model/Demo.rpy") : null);
     }
 
     /// <summary>A file of the copy.</summary>
@@ -52,6 +53,26 @@ public sealed class Session : IDisposable
 
     /// <summary>Repeats a query, which changes nothing, until its output has the text.</summary>
     public void Until(string line, string text) => Wait.Until(() => { Do(line); return Output.Since(mark).Any(x => x.Contains(text)); }, $"'{text}' after {line}:\n{string.Join("\n", Output.Since(mark))}");
+
+    /// <summary>Starts Rhapsody with the demo model, and waits until the extension has found it.</summary>
+    public void StartRhapsody()
+    {
+        Do("rhapsody start");
+        WaitFor("Found a running Rhapsody instance");
+        Do($"rhapsody open {File("Model/Demo.rpy")}");
+        WaitFor("Received Rhapsody message 'OnRhapsodyEvent'.'ProjectOpened'.");
+    }
+
+    /// <summary>Connects the active project, App, to the configuration Demo.DemoExe.Debug.</summary>
+    public void ConnectApp()
+    {
+        StartRhapsody();
+        Until("combo RhapsodyConfigurationCombo", "3: Demo.DemoExe.Debug (Cpp)");
+        Do("combo RhapsodyConfigurationCombo 3");
+        Until("combo RhapsodyConfigurationCombo", "Rhapsody configuration: Debug (enabled)");
+        Do("menu ConnectToRhapsody", "answer OK");
+        WaitFor("The project 'App' was successfully connected to the Rhapsody model configuration 'Demo.DemoExe.Debug'.");
+    }
 
     public void Dispose()
     {

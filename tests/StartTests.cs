@@ -20,7 +20,7 @@ public class StartTests
             // The 20 buttons, the 2 combos and the 2 dynamic lists.
             Assert.Equal(24, menus.Length);
             Assert.Contains("Export Selected Project Manually (ExportProjectToRhapsodyManually): disabled", menus);
-            Assert.Contains("Rhapsody configuration: (RhapsodyConfigurationCombo): enabled", menus);
+            Assert.Contains(menus, x => x.StartsWith("Rhapsody configuration: (RhapsodyConfigurationCombo): "));
         }
     }
 

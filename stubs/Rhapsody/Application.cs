@@ -69,6 +69,32 @@ namespace RhapsodyStandIn
             Registry.Notify(type, arguments);
         }
 
+        /// <summary>Tells what the instance holds: its models, their elements, and what the IDE sent.</summary>
+        public void Show()
+        {
+            Print($"{Id}, {Language}{(AllowConnection ? string.Empty : ", refuses Visual Studio")}, active project {active?.name ?? "none"}.");
+            foreach (Project project in Projects)
+            {
+                Print($"  project {project.name} ({project.FilePath}), DMCA mode {project.DmcaMode}");
+                foreach (Element element in project.Descendants().Where(x => !(x is Tag) && !(x is Stereotype)))
+                {
+                    string indent = new string(' ', 2 * element.FullName.Count(x => x == '.') + 2);
+                    string details = element is Configuration configuration
+                        ? (configuration == project.ActiveConfiguration ? " (active)" : string.Empty) + (configuration.Directory != null ? ", directory " + configuration.Directory : string.Empty)
+                        : element is ModelClass modelClass && modelClass.Files.Count > 0 ? ", files " + string.Join(", ", modelClass.Files) : string.Empty;
+                    Print($"{indent}{element.MetaType.ToLowerInvariant()} {element.name}{details}");
+                    foreach (Tag tag in element.Tags.Cast<Tag>().Where(x => x.value.Length > 0))
+                        Print($"{indent}  tag {tag.name} = {tag.value}");
+                    foreach (var property in element.Properties)
+                        Print($"{indent}  property {property.Key} = {property.Value}");
+                    if (element is Configuration generated && generated.GeneratedFiles.Count > 0)
+                        Print($"{indent}  generated {string.Join(", ", generated.GeneratedFiles)}");
+                }
+            }
+            foreach (string message in Registry.Received)
+                Print("  received " + Registry.Decode(message));
+        }
+
         public void Close()
         {
             Notify("OnRhapsodyEvent", "RhapsodyClosed");

@@ -4,7 +4,7 @@
 //   package <name>                     (the components and classes after it go into the package)
 //   component <name> [type=executable|library]
 //   configuration <name> [directory=<folder>]
-//   class <name> [file=<source>]...
+//   class <name> [file=<source>]...     (relative to the model's folder)
 //   property <key> <value>             (of the last element)
 //   tag <name> <value>                 (of the last element)
 //   stereotype <name>                  (of the last element)
@@ -56,7 +56,7 @@ namespace RhapsodyStandIn
                         break;
                     case "class":
                         var modelClass = owner.Add(new ModelClass(name, guid), owner.Classes);
-                        modelClass.Files.AddRange(attributes["file"]);
+                        modelClass.Files.AddRange(attributes["file"].Select(x => Path.GetFullPath(Path.Combine(Path.GetDirectoryName(path), x))));
                         last = modelClass;
                         break;
                     case "property":

@@ -509,7 +509,9 @@ namespace VisualStudioStandIn
                     reply = new Reply { Text = "Cancel" };
                 if (reply == null)
                     return;
-                var target = Controls(shown).FirstOrDefault(x => x.Visible && x.Text.Trim().Equals(reply.Text.Trim(), StringComparison.OrdinalIgnoreCase) && (reply.Check != null) == (x is CheckBox));
+                var target = reply.Check == null
+                    ? Controls(shown).FirstOrDefault(x => x.Visible && x is Button && x.Text.Trim().Equals(reply.Text.Trim(), StringComparison.OrdinalIgnoreCase))
+                    : Controls(shown).FirstOrDefault(x => x.Visible && x is CheckBox && x.Text.IndexOf(reply.Text, StringComparison.OrdinalIgnoreCase) >= 0);
                 TreeNode node = reply.Check == null ? null : Controls(shown).OfType<TreeView>().SelectMany(x => Nodes(x.Nodes)).FirstOrDefault(x => x.Text.IndexOf(reply.Text, StringComparison.OrdinalIgnoreCase) >= 0);
                 ComboBox list = reply.Choose ? Controls(shown).OfType<ComboBox>().FirstOrDefault(x => x.Visible) : null;
                 object item = list?.Items.Cast<object>().FirstOrDefault(x => list.GetItemText(x).IndexOf(reply.Text, StringComparison.OrdinalIgnoreCase) >= 0);
