@@ -139,7 +139,8 @@ namespace Example
         /// What Rhapsody's user does, in the latest Rhapsody started (or the one chosen with use):
         ///   rhapsody start [language] [x64] [version] [deny], rhapsody use &lt;process&gt;,
         ///   rhapsody open &lt;model&gt;, rhapsody send &lt;type&gt; [name=value]...,
-        ///   rhapsody notify &lt;type&gt; [argument]..., rhapsody generate, rhapsody show, rhapsody close.
+        ///   rhapsody notify &lt;type&gt; [argument]..., rhapsody generate, rhapsody delete &lt;class&gt;,
+        ///   rhapsody show, rhapsody close.
         /// Rhapsody runs apart from Visual Studio, so this runs on the input's thread.
         /// </summary>
         private void Rhapsody(string[] args)
@@ -167,6 +168,7 @@ namespace Example
                     case "send": app.Send(rest[0], rest.Skip(1).ToArray()); break;
                     case "notify": app.Notify(rest[0], rest.Skip(1).ToArray()); break;
                     case "generate": app.generate(); break;
+                    case "delete": app.Delete(rest[0]); break;
                     case "show": app.Show(); break;
                     case "close": app.Close(); break;
                     default: VisualStudio.Output.WriteLine($"Unknown Rhapsody action: {verb}"); break;
@@ -213,6 +215,9 @@ namespace Example
                 {
                     disposed = true;
                     vs.EndOfInput();
+                    // Open dialogs are cancelled first: the extension's tasks that show them hold its locks.
+                    for (int i = 0; i < 100 && (bool)mainForm.Invoke((Func<bool>)(() => Application.OpenForms.Cast<Form>().Any(x => x.Modal))); i++)
+                        Thread.Sleep(50);
                     mainForm.Invoke((MethodInvoker)(() =>
                     {
                         package.Dispose();

@@ -31,7 +31,11 @@ namespace StandIns
 
         public string TypeName { get; set; }
 
-        public bool CanCastTo(Type fromType, object o) => fromType.IsInterface || fromType.IsInstanceOfType(target);
+        /// <summary>
+        /// Any COM interface; a generic interface (IEnumerable&lt;T&gt;) only if the object has it, so
+        /// that enumerating falls back to the COM enumeration.
+        /// </summary>
+        public bool CanCastTo(Type fromType, object o) => fromType.IsInterface && !fromType.IsGenericType || fromType.IsInstanceOfType(target);
 
         public override IMessage Invoke(IMessage message)
         {

@@ -148,8 +148,9 @@ namespace RhapsodyStandIn
 
         /// <summary>
         /// Writes a header and a source file for each class of the active project that has no
-        /// sources of its own into the active configuration's directory. An IDE configuration then
-        /// sends its build settings and asks the IDE to refresh the project.
+        /// sources of its own into the active configuration's directory, and deletes the files it
+        /// generated before for classes that are gone. An IDE configuration then sends its build
+        /// settings and asks the IDE to refresh the project.
         /// </summary>
         public void generate()
         {
@@ -157,28 +158,37 @@ namespace RhapsodyStandIn
             string directory = configuration.TargetDirectory;
             Directory.CreateDirectory(directory);
             string[] extensions = { Extension(configuration, "Specification"), Extension(configuration, "Implementation") };
-            foreach (ModelClass modelClass in active.Descendants().OfType<ModelClass>())
+            var previous = configuration.GeneratedFiles.ToList();
+            configuration.GeneratedFiles.Clear();
+            foreach (ModelClass modelClass in active.Descendants().OfType<ModelClass>().Where(x => x.Files.All(previous.Contains)))
             {
-                if (modelClass.Files.Any(x => !configuration.GeneratedFiles.Contains(x)))
-                    continue;
                 foreach (string extension in extensions)
                 {
                     string file = Path.Combine(directory, modelClass.name + extension);
                     File.WriteAllText(file, extension == extensions[0]
                         ? $"// Generated for {configuration.FullName}\n{(active.Language == "C" ? "struct" : "class")} {modelClass.name}\n{{\n}};\n"
                         : $"// Generated for {configuration.FullName}\n#include \"{modelClass.name}{extensions[0]}\"\n");
-                    if (!configuration.GeneratedFiles.Contains(file))
-                        configuration.GeneratedFiles.Add(file);
+                    configuration.GeneratedFiles.Add(file);
                     if (!modelClass.Files.Contains(file))
                         modelClass.Files.Add(file);
                 }
             }
+            foreach (string redundant in previous.Except(configuration.GeneratedFiles))
+                File.Delete(redundant);
             Print($"generates {configuration.FullName} into {directory}: {string.Join(", ", configuration.GeneratedFiles.Select(Path.GetFileName))}.");
             if (configuration.getTag("IDEName") != null)
             {
                 SendConfigInfo(configuration);
                 Send("RefreshIDEProject", "rhpConfigGUID=" + configuration.GUID, "startCodeSessionTime=" + DateTime.Now.ToString("s"), "logFileForRedundantFiles=");
             }
+        }
+
+        /// <summary>Deletes a class of the active project, as its user does in the browser.</summary>
+        public void Delete(string className)
+        {
+            ModelClass modelClass = active?.Descendants().OfType<ModelClass>().FirstOrDefault(x => x.name == className) ?? throw new ArgumentException($"No class {className}.");
+            ((Package)modelClass.Owner).Classes.Remove(modelClass);
+            Print($"deletes the class {modelClass.FullName}.");
         }
 
         /// <summary>Reads the classes declared in the generated files back into the model.</summary>

@@ -492,7 +492,7 @@ namespace VisualStudioStandIn
         /// <summary>Shows the user a modal dialog as it opens, and applies the user's replies to it.</summary>
         private void WatchDialogs()
         {
-            Form shown = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.Modal && x.Visible);
+            Form shown = Application.OpenForms.Cast<Form>().FirstOrDefault(x => x.Modal && x.Visible && x.DialogResult == DialogResult.None);
             if (shown == null || dialogWatch.Tag != null)
                 return;
             if (shown != dialog)
