@@ -109,6 +109,15 @@ public class MessageTests : IDisposable
         rhapsody.Send("CommandDataMessage", "command=Other", "data=x");
         rhapsody.Send("CommandDataMessage", "command=VisualStudioCommand", "data=LocateInRhapsody;App;/no/such/file.cpp;3");
         logger.WaitFor("ERROR: 'LocateInRhapsody' command should provide a path to an existing document as a second argument. '/no/such/file.cpp'.");
+        string file = typeof(MessageTests).Assembly.Location;
+        foreach (string data in new[] { "SetActiveConfiguration", "SetTroubleshootingLogFolder;/no/such", "UpdateDocument;/no/a;/no/b", "UpdateDocument;" + file,
+            $"UpdateDocument;{file};/no/b", $"LocateInRhapsody;App;{file};x", "CloseVisualStudio;/no/Demo.sln" })
+            rhapsody.Send("CommandDataMessage", "command=VisualStudioCommand", "data=" + data);
+        logger.WaitFor("ERROR: 'CloseVisualStudio' command should provide a path to an opened visual studio solution file as the first argument. '/no/Demo.sln'.");
+        foreach (string error in new[] { "'SetActiveConfiguration' command should provide configuration full name", "'SetTroubleshootingLogFolder' command should provide a path",
+            "'UpdateDocument' command should provide a path to an existing document as the first argument. '/no/a'", "'UpdateDocument' command should provide a path to a project file",
+            "'UpdateDocument' command should provide a path to an existing file as the second argument. '/no/b'", "'LocateInRhapsody' command should provide a line number" })
+            Assert.Contains(logger.Lines, x => x.StartsWith("ERROR: " + error));
         Assert.Equal("App", activeProject);
         logger.WaitFor("ERROR: 'SetActiveProject' command should provide project name as an argument.");
         logger.WaitFor("ERROR: Invalid VisualStudioCommand, unexpected subcommand ''.");
