@@ -136,7 +136,7 @@ namespace Example
         }
 
         /// <summary>
-        /// What Rhapsody's user does, in the latest Rhapsody started (or the one chosen with use):
+        /// What Rhapsody's user does, in the latest Rhapsody running, unless use chose one:
         ///   rhapsody start [language] [x64] [version] [deny], rhapsody use &lt;process&gt;,
         ///   rhapsody open &lt;model&gt;, rhapsody send &lt;type&gt; [name=value]...,
         ///   rhapsody notify &lt;type&gt; [argument]..., rhapsody generate, rhapsody delete &lt;class&gt;,
@@ -151,7 +151,7 @@ namespace Example
                 string[] rest = args.Skip(1).ToArray();
                 if (verb == "start")
                 {
-                    rhapsody = RhapsodyStandIn.Server.Start(rest.FirstOrDefault(x => x != "x64" && x != "deny" && !char.IsDigit(x[0])) ?? "C++",
+                    RhapsodyStandIn.Server.Start(rest.FirstOrDefault(x => x != "x64" && x != "deny" && !char.IsDigit(x[0])) ?? "C++",
                         rest.Contains("x64"), rest.FirstOrDefault(x => char.IsDigit(x[0])) ?? RhapsodyStandIn.Server.DefaultVersion, !rest.Contains("deny"));
                     return;
                 }

@@ -1,5 +1,5 @@
-// Stand-in plumbing: shows a plain object of the stand-ins as any COM interface the extension casts
-// it to (System.Runtime.Remoting's RealProxy). A call arrives by name (a property X as get_X, an
+// Stand-in plumbing: shows a plain object of the stand-ins as the COM interfaces its class stands
+// for (System.Runtime.Remoting's RealProxy). A call arrives by name (a property X as get_X, an
 // event as add_X and remove_X) and goes to the object's public member of that name, so each
 // stand-in class declares only the members the extension calls.
 using System;
@@ -32,10 +32,12 @@ namespace StandIns
         public string TypeName { get; set; }
 
         /// <summary>
-        /// Any COM interface; a generic interface (IEnumerable&lt;T&gt;) only if the object has it, so
-        /// that enumerating falls back to the COM enumeration.
+        /// The COM interfaces the object's class stands for, and what the object itself is; so a
+        /// generic interface (IEnumerable&lt;T&gt;) only if the object has it, and enumerating falls
+        /// back to the COM enumeration.
         /// </summary>
-        public bool CanCastTo(Type fromType, object o) => fromType.IsInterface && !fromType.IsGenericType || fromType.IsInstanceOfType(target);
+        public bool CanCastTo(Type fromType, object o) => fromType.IsInstanceOfType(target)
+            || target.GetType().GetCustomAttribute<StandsForAttribute>()?.Interfaces.Contains(fromType.FullName) == true;
 
         public override IMessage Invoke(IMessage message)
         {
@@ -82,6 +84,15 @@ namespace StandIns
             public bool MoveNext() => inner.MoveNext();
             public void Reset() => inner.Reset();
         }
+    }
+
+    /// <summary>The COM interfaces (full names) that a stand-in class stands for.</summary>
+    [AttributeUsage(AttributeTargets.Class)]
+    public class StandsForAttribute : Attribute
+    {
+        public StandsForAttribute(params string[] interfaces) => Interfaces = interfaces;
+
+        public string[] Interfaces { get; }
     }
 
     /// <summary>

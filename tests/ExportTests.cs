@@ -64,7 +64,7 @@ public class ExportTests
             session.Until("menus", "Export Solution (ExportSolutionToRhapsody): enabled");
             session.Do("menu ExportSolutionToRhapsody", "answer OK", "answer OK");
             session.WaitFor("The source file 'Lib.h' has multibyte encoding Unicode (UTF-8), that is not support by Rhapsody.");
-            session.Do("choose Western European", "uncheck Lib.h", "check Lib.h", "answer Convert", "answer Continue");
+            session.Do("choose Western European", "answer Convert", "answer Continue");
             session.WaitFor("Export of the project 'Lib' to Rhapsody succeeded.");
             Assert.NotEqual(0xEF, File.ReadAllBytes(session.File("Lib/Lib.h"))[0]);
         }

@@ -10,6 +10,7 @@ using Example;
 /// </summary>
 public sealed class Session : IDisposable
 {
+    private static readonly string Demo = Path.Combine(Path.GetDirectoryName(typeof(Session).Assembly.Location), "..", "..", "..", "..", "example", "Demo");
     public readonly Output Output = new Output();
     public readonly string Folder = Path.Combine(Path.GetTempPath(), "demo-" + Path.GetRandomFileName());
     public readonly string Settings;
@@ -19,10 +20,9 @@ public sealed class Session : IDisposable
     /// <param name="rhapsodyFirst">Starts Rhapsody with the model before Visual Studio.</param>
     public Session(bool open = true, string options = "OutputWindowLoggingLevel=Troubleshooting", bool rhapsodyFirst = false)
     {
-        string demo = Path.Combine(Path.GetDirectoryName(typeof(Session).Assembly.Location), "..", "..", "..", "..", "example", "Demo");
-        foreach (string file in Directory.GetFiles(demo, "*", SearchOption.AllDirectories))
+        foreach (string file in Directory.GetFiles(Demo, "*", SearchOption.AllDirectories))
         {
-            string copy = Path.Combine(Folder, file.Substring(demo.Length + 1));
+            string copy = Path.Combine(Folder, file.Substring(Demo.Length + 1));
             Directory.CreateDirectory(Path.GetDirectoryName(copy));
             System.IO.File.Copy(file, copy);
         }
@@ -40,6 +40,9 @@ public sealed class Session : IDisposable
 
     /// <summary>A file of the copy.</summary>
     public string File(string relativePath) => Path.Combine(Folder, relativePath);
+
+    /// <summary>Puts the demo's file of the project back: it has no connection saved.</summary>
+    public void Forget(string project) => System.IO.File.Copy(Path.Combine(Demo, project, project + ".vcxproj"), File($"{project}/{project}.vcxproj"), true);
 
     public void Do(params string[] lines)
     {

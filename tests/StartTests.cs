@@ -71,7 +71,7 @@ public class StartTests
             session.Until("menus", "Encoding Conversion Tool (EncodingConversionTool): enabled");
             session.Do("menu EncodingConversionTool");
             session.WaitFor("Dialog \"Encoding Conversion Tool\":");
-            session.Do("choose Western European", "uncheck Lib.h", "check Lib.h", "answer Convert");
+            session.Do("choose Western European", "answer Convert");
             session.WaitFor($"[x] {session.File("Lib/Lib.h").Replace('/', '\\')} (Unicode (UTF-8))");
             session.Do("answer Close");
             session.WaitFor("Conversion complete");

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Linq;
 using Xunit;
 
 /// <summary>
@@ -92,8 +93,10 @@ public class TrafficTests
         using (var session = new Session())
         {
             session.ConnectApp();
-            // Closed without saving: the project loses its connection, the model keeps it.
-            session.Do("close", $"rhapsody send BringIDEToFront ideProject={session.File("App")}", "answer OK");
+            // The project's file lost the connection, the model keeps it.
+            session.Do("close");
+            session.Forget("App");
+            session.Do($"rhapsody send BringIDEToFront ideProject={session.File("App")}", "answer OK");
             session.WaitFor("Opening the solution: " + session.File("Demo.sln").Replace('/', '\\'));
             session.WaitFor("The project 'App' is not connected to Rhapsody model. Would you like to connect it to the Rhapsody configuration 'Demo.DemoExe.Debug'?");
             session.WaitFor("is no longer connected to the configuration");
@@ -103,16 +106,27 @@ public class TrafficTests
     }
 
     [Fact]
-    public void ReopeningASolutionOffersToReconnect()
+    public void ReopeningASolutionKeepsTheConnectionOrOffersToReconnect()
     {
         using (var session = new Session())
         {
             session.ConnectApp();
-            session.Do("close", $"open {session.File("Demo.sln")}", "answer Yes", "answer OK");
+            // Saved with the project, the connection stays.
+            session.Do("close", $"open {session.File("Demo.sln")}");
+            session.Until("combo ActiveProjectCombo", "Active project: App");
+            session.Do("show App");
+            session.WaitFor("RhapsodyConfigurationFullName = Demo.DemoExe.Debug");
+            // The project's file lost it, the model keeps it.
+            session.Do("close");
+            session.Forget("App");
+            session.Do($"open {session.File("Demo.sln")}", "answer Yes", "answer OK");
             session.WaitFor("The project 'App' is no longer connected to the configuration 'Demo.DemoExe.Debug'.");
             session.WaitFor("The project 'App' was successfully connected");
-            session.Do("close", $"open {session.File("Demo.sln")}", "answer No");
+            session.Do("close");
+            session.Forget("App");
+            session.Do($"open {session.File("Demo.sln")}", "answer No");
             session.WaitFor("Clearing active configuration tags IDEName, IDEProject, IDEWorkspace, IDESolution");
+            Assert.Equal(2, session.Output.Since(0).Count(x => x.Contains("is no longer connected to the configuration")));
         }
     }
 

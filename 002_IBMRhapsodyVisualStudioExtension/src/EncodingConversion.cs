@@ -353,6 +353,12 @@ namespace IBM.Rhapsody.VisualStudioExtension
 				comboBoxTarget.Items.AddRange(items);
 				comboBoxTarget.SelectedItem = items.FirstOrDefault(x => x.CodePage == Encoding.Default.CodePage);
 			}
+
+			// Before the analysis ends, it enables the buttons itself.
+			if (projectsFilesAnalyzed)
+			{
+				EnableButtons();
+			}
 		}
 
 		/// <summary>

@@ -10,9 +10,11 @@ using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
 using System.Threading;
 using rhapsody2;
+using StandIns;
 
 namespace RhapsodyStandIn
 {
+    [StandsFor("rhapsody2.IRPApplication")]
     public class Application
     {
         public static TextWriter Output = Console.Out;

@@ -8,6 +8,7 @@ using StandIns;
 
 namespace VisualStudioStandIn
 {
+    [StandsFor("EnvDTE.Document")]
     public class Document : Automation
     {
         private readonly VisualStudio vs;
@@ -42,6 +43,7 @@ namespace VisualStudioStandIn
         }
     }
 
+    [StandsFor("EnvDTE.Windows")]
     public class DocumentWindows : Automation
     {
         private readonly Document document;
@@ -55,6 +57,7 @@ namespace VisualStudioStandIn
     }
 
     /// <summary>The window of a document, or the main window.</summary>
+    [StandsFor("EnvDTE.Window")]
     public class Window : Automation
     {
         private readonly VisualStudio vs;
@@ -72,6 +75,7 @@ namespace VisualStudioStandIn
         public void Activate() => vs.ActivateWindow(this);
     }
 
+    [StandsFor("EnvDTE.TextSelection")]
     public class TextSelection : Automation
     {
         private readonly Document document;
@@ -109,6 +113,7 @@ namespace VisualStudioStandIn
         public void SelectLine() => all = false;
     }
 
+    [StandsFor("EnvDTE.ItemOperations")]
     public class ItemOperations : Automation
     {
         private readonly VisualStudio vs;

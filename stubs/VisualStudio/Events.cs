@@ -3,6 +3,7 @@ using StandIns;
 
 namespace VisualStudioStandIn
 {
+    [StandsFor("EnvDTE.Events", "EnvDTE80.Events2")]
     public class Events : Automation
     {
         public SolutionEvents SolutionEvents { get; } = new SolutionEvents();
@@ -18,6 +19,7 @@ namespace VisualStudioStandIn
         internal static T As<T>(object value) => (T)Dispatcher.For(value);
     }
 
+    [StandsFor("EnvDTE.SolutionEvents")]
     public class SolutionEvents : Automation
     {
         public event EnvDTE._dispSolutionEvents_OpenedEventHandler Opened;
@@ -33,6 +35,7 @@ namespace VisualStudioStandIn
         internal void RaiseProjectRenamed(Project project, string oldName) => ProjectRenamed?.Invoke(Events.As<EnvDTE.Project>(project), oldName);
     }
 
+    [StandsFor("EnvDTE.DocumentEvents")]
     public class DocumentEvents : Automation
     {
         public event EnvDTE._dispDocumentEvents_DocumentSavedEventHandler DocumentSaved;
@@ -44,6 +47,7 @@ namespace VisualStudioStandIn
         internal void RaiseDocumentClosing(Document document) => DocumentClosing?.Invoke(Events.As<EnvDTE.Document>(document));
     }
 
+    [StandsFor("EnvDTE.WindowEvents")]
     public class WindowEvents : Automation
     {
         public event EnvDTE._dispWindowEvents_WindowActivatedEventHandler WindowActivated;
@@ -51,6 +55,7 @@ namespace VisualStudioStandIn
         internal void RaiseWindowActivated(Window gotFocus, Window lostFocus) => WindowActivated?.Invoke(Events.As<EnvDTE.Window>(gotFocus), Events.As<EnvDTE.Window>(lostFocus));
     }
 
+    [StandsFor("EnvDTE.ProjectItemsEvents")]
     public class ProjectItemsEvents : Automation
     {
         public event EnvDTE._dispProjectItemsEvents_ItemAddedEventHandler ItemAdded;
@@ -61,6 +66,7 @@ namespace VisualStudioStandIn
         internal void RaiseItemRemoved(ProjectItem item) => ItemRemoved?.Invoke(Events.As<EnvDTE.ProjectItem>(item));
     }
 
+    [StandsFor("Microsoft.VisualStudio.VCProjectEngine.VCProjectEngineEvents")]
     public class VCProjectEngineEvents : Automation
     {
         public event Microsoft.VisualStudio.VCProjectEngine._dispVCProjectEngineEvents_ItemRenamedEventHandler ItemRenamed;

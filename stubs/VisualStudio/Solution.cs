@@ -10,6 +10,7 @@ using StandIns;
 
 namespace VisualStudioStandIn
 {
+    [StandsFor("EnvDTE.Solution")]
     public class Solution : Automation
     {
         internal const string SolutionFolderKind = "{66A26720-8FB5-11D2-AA7E-00C04F688DDE}";
@@ -107,6 +108,7 @@ namespace VisualStudioStandIn
         }
     }
 
+    [StandsFor("EnvDTE.SolutionConfiguration", "EnvDTE80.SolutionConfiguration2")]
     public class SolutionConfiguration : Automation
     {
         private readonly VisualStudio vs;
@@ -129,6 +131,7 @@ namespace VisualStudioStandIn
         }
     }
 
+    [StandsFor("EnvDTE.SolutionBuild")]
     public class SolutionBuild : Automation
     {
         private readonly VisualStudio vs;
@@ -154,7 +157,7 @@ namespace VisualStudioStandIn
             BuildState = EnvDTE.vsBuildState.vsBuildStateDone;
         }
 
-        public void Clean(bool waitForCleanToFinish) => Build($"Build: cleans the solution ({solution.Active.FullName}).");
+        public void Clean(bool waitForCleanToFinish) => Build(solution.IsOpen ? $"Build: cleans the solution ({solution.Active.FullName})." : "Build: no solution is open, nothing to clean.");
 
         public void BuildProject(string solutionConfiguration, string projectUniqueName, bool waitForBuildToFinish)
         {
@@ -163,9 +166,10 @@ namespace VisualStudioStandIn
             Build($"Build: builds {projectUniqueName} ({solutionConfiguration})" + (dependencies.Length > 0 ? $" after {dependencies}." : "."));
         }
 
-        public void Run() => Build($"Build: builds the solution ({solution.Active.FullName}) and runs it.");
+        public void Run() => Build(solution.IsOpen ? $"Build: builds the solution ({solution.Active.FullName}) and runs it." : "Build: no solution is open, nothing to build or run.");
     }
 
+    [StandsFor("EnvDTE.BuildDependencies")]
     public class BuildDependencies : Automation
     {
         private readonly VisualStudio vs;
@@ -187,6 +191,7 @@ namespace VisualStudioStandIn
         internal IEnumerable<string> Of(Project project) => dependencies.TryGetValue(project.UniqueName, out BuildDependency d) ? d.Required : Enumerable.Empty<string>();
     }
 
+    [StandsFor("EnvDTE.BuildDependency")]
     public class BuildDependency : Automation
     {
         private readonly VisualStudio vs;
@@ -208,6 +213,7 @@ namespace VisualStudioStandIn
     }
 
     /// <summary>A project of the solution, or a solution folder.</summary>
+    [StandsFor("EnvDTE.Project")]
     public class Project : Automation
     {
         private readonly VisualStudio vs;
@@ -259,6 +265,7 @@ namespace VisualStudioStandIn
         }
     }
 
+    [StandsFor("EnvDTE.Configuration")]
     public class ProjectConfiguration : Automation
     {
         internal ProjectConfiguration(string name, string platform)
@@ -274,6 +281,7 @@ namespace VisualStudioStandIn
         internal bool MatchesSolutionPlatform(string platform) => PlatformName == platform || PlatformName == "Win32" && platform == "x86";
     }
 
+    [StandsFor("EnvDTE.ConfigurationManager")]
     public class ConfigurationManager : Automation
     {
         private readonly VisualStudio vs;
@@ -303,6 +311,7 @@ namespace VisualStudioStandIn
     }
 
     /// <summary>The project's variables; those that persist would be saved with the project.</summary>
+    [StandsFor("EnvDTE.Globals")]
     public class Globals : Automation
     {
         private readonly Project project;
@@ -326,6 +335,7 @@ namespace VisualStudioStandIn
     }
 
     /// <summary>The items of a project or of a folder.</summary>
+    [StandsFor("EnvDTE.ProjectItems")]
     public class ProjectItems : Automation, System.Collections.IEnumerable
     {
         private readonly VisualStudio vs;
@@ -351,6 +361,7 @@ namespace VisualStudioStandIn
         public ProjectItem AddFromFile(string fileName) => project.Vc.Add(fileName, Folder);
     }
 
+    [StandsFor("EnvDTE.ProjectItem")]
     public class ProjectItem : Automation
     {
         internal const string FileKind = "{6BB5F8EE-4483-11D3-8BCF-00C04F8EC28C}";

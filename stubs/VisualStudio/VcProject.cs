@@ -10,6 +10,7 @@ using StandIns;
 
 namespace VisualStudioStandIn
 {
+    [StandsFor("Microsoft.VisualStudio.VCProjectEngine.VCProject")]
     public class VcProject : Automation
     {
         private static readonly XNamespace ns = "http://schemas.microsoft.com/developer/msbuild/2003";
@@ -82,6 +83,23 @@ namespace VisualStudioStandIn
             return System.Text.RegularExpressions.Regex.Replace(text ?? string.Empty, @"\$\((\w+)\)", x => macros.TryGetValue(x.Groups[1].Value, out string value) ? value : string.Empty);
         }
 
+        /// <summary>Writes the variables that persist back into the project file, as saving the project does.</summary>
+        internal void SaveVariables()
+        {
+            if (!File.Exists(project.FileName))
+                return;
+            XDocument document = XDocument.Load(project.FileName);
+            var saved = new XElement(ns + "UserProperties", project.Persisting.Where(project.Variables.ContainsKey).Select(x => new XAttribute(x, Convert.ToString(project.Variables[x]))));
+            XElement visualStudio = document.Root.Elements(ns + "ProjectExtensions").Elements(ns + "VisualStudio").FirstOrDefault();
+            if (visualStudio == null)
+                document.Root.Add(new XElement(ns + "ProjectExtensions", visualStudio = new XElement(ns + "VisualStudio")));
+            else if (XNode.DeepEquals(visualStudio.Element(ns + "UserProperties") ?? new XElement(ns + "UserProperties"), saved))
+                return;
+            visualStudio.Elements(ns + "UserProperties").Remove();
+            visualStudio.Add(saved);
+            document.Save(project.FileName);
+        }
+
         internal static VcProject Load(VisualStudio vs, Project project)
         {
             var vc = new VcProject(vs, project);
@@ -141,6 +159,7 @@ namespace VisualStudioStandIn
     }
 
     /// <summary>A collection of the project model (IVCCollection): enumerable, and found by name.</summary>
+    [StandsFor("Microsoft.VisualStudio.VCProjectEngine.IVCCollection")]
     public class Collection : Automation, System.Collections.IEnumerable
     {
         private readonly System.Collections.IEnumerable items;
@@ -157,6 +176,7 @@ namespace VisualStudioStandIn
             : items.Cast<object>().FirstOrDefault(x => x.GetType().Name == (string)index);
     }
 
+    [StandsFor("Microsoft.VisualStudio.VCProjectEngine.VCFile")]
     public class VcFile : Automation
     {
         private readonly VcProject project;
@@ -190,6 +210,7 @@ namespace VisualStudioStandIn
         public void Remove() => project.Remove(this);
     }
 
+    [StandsFor("Microsoft.VisualStudio.VCProjectEngine.VCConfiguration")]
     public class VcConfiguration : Automation
     {
         internal readonly VcProject Project;
@@ -219,6 +240,7 @@ namespace VisualStudioStandIn
         }
     }
 
+    [StandsFor("Microsoft.VisualStudio.VCProjectEngine.VCPlatform")]
     public class VcPlatform : Automation
     {
         private readonly VcConfiguration configuration;
@@ -239,6 +261,7 @@ namespace VisualStudioStandIn
     /// out.
     /// </summary>
 #pragma warning disable IDE1006
+    [StandsFor("Microsoft.VisualStudio.VCProjectEngine.VCCLCompilerTool")]
     public class VCCLCompilerTool : Automation
     {
         internal VCCLCompilerTool(VCCLCompilerTool copy)
@@ -283,6 +306,7 @@ namespace VisualStudioStandIn
     }
 
     /// <summary>The linker settings. The additional dependencies are separated by spaces.</summary>
+    [StandsFor("Microsoft.VisualStudio.VCProjectEngine.VCLinkerTool")]
     public class VCLinkerTool : Automation
     {
         internal VCLinkerTool(VCLinkerTool copy)

@@ -122,6 +122,8 @@ namespace VisualStudioStandIn
         {
             foreach (Document document in Documents.ToArray())
                 CloseDocument(document.FullName);
+            foreach (Project project in Solution.AllProjects.Where(x => x.Vc != null))
+                project.Vc.SaveVariables();
             string name = Solution.FileName;
             Solution = new Solution(this);
             Selection = new object[0];
@@ -188,6 +190,8 @@ namespace VisualStudioStandIn
             project.FileName = Path.Combine(Path.GetDirectoryName(oldFileName), newName + Path.GetExtension(oldFileName)).Replace('/', '\\');
             project.UniqueName = Path.Combine(Path.GetDirectoryName(project.UniqueName), newName + Path.GetExtension(oldFileName)).Replace('/', '\\');
             Print($"Renamed the project {oldName} to {newName}.");
+            if (project.Vc != null)
+                Events.VCProjectEngineEvents.RaiseItemRenamed(Dispatcher.For(project.Vc), null, oldName);
             Events.SolutionEvents.RaiseProjectRenamed(project, oldFileName);
         }
 
@@ -253,16 +257,16 @@ namespace VisualStudioStandIn
         public void Menu(string name, int item)
         {
             CommandEntry entry = FindCommand(name);
-            OleMenuCommand[] items = Items(entry).ToArray();
-            if (item >= items.Length || !items[item].Enabled)
+            // The items before it are queried first, as opening the menu does; the state is item n's.
+            OleMenuCommand command = Items(entry).ElementAtOrDefault(item);
+            if (command == null || !command.Enabled)
             {
                 Print($"{entry.Text}: item {item} is not there or disabled.");
                 return;
             }
-            string text = items[item].Text;
-            OleMenuCommand command = entry.Find(entry.Id + item);
-            Print($"{entry.Text}: {text}");
-            command.Invoke(null);
+            Print($"{entry.Text}: {command.Text}");
+            // The click finds the item's command again, as Visual Studio does.
+            entry.Find(entry.Id + item).Invoke(null);
         }
 
         private IEnumerable<OleMenuCommand> Items(CommandEntry entry)
@@ -515,9 +519,16 @@ namespace VisualStudioStandIn
                 TreeNode node = reply.Check == null ? null : Controls(shown).OfType<TreeView>().SelectMany(x => Nodes(x.Nodes)).FirstOrDefault(x => x.Text.IndexOf(reply.Text, StringComparison.OrdinalIgnoreCase) >= 0);
                 ComboBox list = reply.Choose ? Controls(shown).OfType<ComboBox>().FirstOrDefault(x => x.Visible) : null;
                 object item = list?.Items.Cast<object>().FirstOrDefault(x => list.GetItemText(x).IndexOf(reply.Text, StringComparison.OrdinalIgnoreCase) >= 0);
-                // A button is clicked once it is enabled.
+                // A button is clicked once it is enabled; at the end of input, a disabled one gives way.
                 if (target is Button && !target.Enabled)
+                {
+                    if (endOfInput)
+                    {
+                        replies.Remove(reply);
+                        Print($"No more input: {target.Text} stays disabled, so the reply {reply.Text} is not given.");
+                    }
                     return;
+                }
                 replies.Remove(reply);
                 dialogWatch.Tag = reply;
                 try
@@ -676,6 +687,7 @@ namespace VisualStudioStandIn
     }
 
     /// <summary>The automation root (DTE2).</summary>
+    [StandsFor("EnvDTE.DTE", "EnvDTE80.DTE2")]
     public class Dte : Automation
     {
         private readonly VisualStudio vs;
@@ -709,6 +721,7 @@ namespace VisualStudioStandIn
     }
 
     /// <summary>A collection of automation objects (Windows, SelectedItems, ...).</summary>
+    [StandsFor("EnvDTE.Projects", "EnvDTE.SelectedItems", "EnvDTE.SolutionConfigurations", "EnvDTE.Windows")]
     public class Items : Automation, IEnumerable
     {
         private readonly object[] items;
@@ -722,11 +735,13 @@ namespace VisualStudioStandIn
         public IEnumerator GetEnumerator() => items.GetEnumerator();
     }
 
+    [StandsFor("EnvDTE.StatusBar")]
     public class StatusBar : Automation
     {
         public string Text { get; set; } = "Ready";
     }
 
+    [StandsFor("EnvDTE80.ToolWindows")]
     public class ToolWindows : Automation
     {
         internal ToolWindows(VisualStudio vs)
@@ -737,6 +752,7 @@ namespace VisualStudioStandIn
         public UIHierarchy SolutionExplorer { get; }
     }
 
+    [StandsFor("EnvDTE.UIHierarchy")]
     public class UIHierarchy : Automation
     {
         private readonly VisualStudio vs;
@@ -749,6 +765,7 @@ namespace VisualStudioStandIn
         public object SelectedItems => vs.Selection.ToArray();
     }
 
+    [StandsFor("EnvDTE.UIHierarchyItem")]
     public class UIHierarchyItem : Automation
     {
         internal UIHierarchyItem(object item)
@@ -759,6 +776,7 @@ namespace VisualStudioStandIn
         public object Object { get; }
     }
 
+    [StandsFor("EnvDTE.SelectedItem")]
     public class SelectedItem : Automation
     {
         internal SelectedItem(object item)
@@ -772,6 +790,7 @@ namespace VisualStudioStandIn
     }
 
     /// <summary>The output window: its panes' text goes to Output.</summary>
+    [StandsFor("Microsoft.VisualStudio.Shell.Interop.IVsOutputWindow")]
     public class OutputWindow : Automation
     {
         private const int E_FAIL = unchecked((int)0x80004005);
@@ -796,6 +815,7 @@ namespace VisualStudioStandIn
         }
     }
 
+    [StandsFor("Microsoft.VisualStudio.Shell.Interop.IVsOutputWindowPane")]
     public class OutputWindowPane : Automation
     {
         private readonly VisualStudio vs;
@@ -818,6 +838,7 @@ namespace VisualStudioStandIn
     }
 
     /// <summary>The shell's message box: Visual Studio's user answers it.</summary>
+    [StandsFor("Microsoft.VisualStudio.Shell.Interop.IVsUIShell")]
     public class UIShell : Automation
     {
         private readonly VisualStudio vs;
