@@ -1,5 +1,6 @@
 // Stand-in for Visual Studio's solution and projects: a real .sln and the .vcxproj files it names
-// are read when the solution opens; changes to projects stay in memory. File paths are given in
+// are read when the solution opens; changes to projects stay in memory, but for the variables that
+// persist, written back when the solution closes. File paths are given in
 // Windows form (backslashes), as Visual Studio gives them; MONO_IOMAP lets the file system take them.
 using System;
 using System.Collections.Generic;
