@@ -27,9 +27,6 @@ namespace Example
         /// <summary>Set once Visual Studio has quit.</summary>
         public bool Quit { get; private set; }
 
-        /// <summary>Raised after Visual Studio has quit and the package is disposed.</summary>
-        public event Action Exited;
-
         /// <param name="output">Where Visual Studio and Rhapsody show what they do.</param>
         /// <param name="solution">The solution to open at the start, if any.</param>
         /// <param name="settingsFolder">Where the user's options are kept; by default in the user's application data.</param>
@@ -225,7 +222,6 @@ namespace Example
                     }));
                     uiThread.Join();
                     Quit = true;
-                    Exited?.Invoke();
                 }
             }
         }

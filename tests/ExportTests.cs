@@ -6,6 +6,8 @@ using Xunit;
 /// </summary>
 public class ExportTests
 {
+    private const string Debug = "5f0c3c2a-0000-4000-8000-000000000003";
+
     [Fact]
     public void TheActiveProjectExportsToANewComponentAndConnects()
     {
@@ -100,9 +102,48 @@ public class ExportTests
             session.Until("menus", "Synchronize Selected Projects (SynchronizeProject): enabled");
             session.Do("menu SynchronizeProject", "answer OK");
             session.WaitFor("roundtrips Controller in Demo.DemoExe.Debug.");
+            session.Do("select Lib", "menu ConnectProjectToRhapsodyDynamic 0", "answer OK");
+            session.WaitFor("The project 'Lib' was successfully connected");
             session.Until("menus", "Synchronize Solution (SynchronizeSolution): enabled");
-            session.Do("menu SynchronizeSolution", "answer Cancel");
-            session.WaitFor("Answered Cancel.");
+            session.Do("menu SynchronizeSolution", "answer OK");
+            session.WaitFor("Synchronize 2 projects with rhapsody?");
+            session.WaitFor("generates Demo.DemoExe.Debug into");
+            session.WaitFor("generates Demo.Lib.Lib into");
+        }
+    }
+
+    [Fact]
+    public void SelectedFilesRoundtripToTheConnectedConfiguration()
+    {
+        using (var session = new Session())
+        {
+            session.ConnectApp();
+            session.Do($"select-files {session.File("App/Motor.h")} {session.File("App/main.cpp")}");
+            session.Until("menus", "Export Selected Files (ExportFileToRhapsody): enabled");
+            // A file is not a project.
+            session.WaitFor("Set Selected Project as Active (SetAsActiveProject): disabled");
+            session.Do("menu ExportFileToRhapsody");
+            session.WaitFor($"roundtripFromIDE({Debug}, {session.File("App/main.cpp").Replace('/', '\\')};{session.File("App/Motor.h").Replace('/', '\\')}, true).");
+            session.Do($"add-file App {session.File("App/notes.txt")}", $"select-files {session.File("App/notes.txt")} {session.File("App/main.cpp")}");
+            session.Until("menus", "Export Selected Files (ExportFileToRhapsody): disabled");
+        }
+    }
+
+    [Fact]
+    public void RhapsodyExportsAndSynchronizesTheConnectedActiveProjectWithoutAsking()
+    {
+        using (var session = new Session())
+        {
+            session.ConnectApp();
+            int start = session.Output.Count;
+            string command = "rhapsody send CommandDataMessage command=VisualStudioCommand data=";
+            session.Do(command + "ExportActiveProject");
+            session.WaitFor("imports main, Motor in Demo.DemoExe.Debug.");
+            session.WaitFor("Export of the project 'App' to Rhapsody succeeded.");
+            session.Do(command + "SynchronizeActiveProject");
+            session.WaitFor("generates Demo.DemoExe.Debug into");
+            session.WaitFor("App: adds Controller.h.");
+            Assert.DoesNotContain(session.Output.Since(start), x => x.StartsWith("Message box") || x.StartsWith("Dialog"));
         }
     }
 }

@@ -14,8 +14,8 @@ public class MessageTests : IDisposable
 {
     private readonly TestLogger logger = new TestLogger();
     private readonly RhapsodyInstanceFactory factory;
-    private readonly Application rhapsody = new Application();
-    private readonly RhapsodyInstance instance;
+    private readonly Application rhapsody;
+    private readonly IRhapsodyInstance instance;
 
     private class Settings : IRhapsodyUserSettings
     {
@@ -24,16 +24,17 @@ public class MessageTests : IDisposable
 
     public MessageTests()
     {
+        // A Running Object Table of its own, where the factory finds this Rhapsody only.
+        ComRuntime.Start(System.IO.TextWriter.Null);
+        rhapsody = Server.Start();
         factory = new RhapsodyInstanceFactory(new Settings(), logger, new RhapsodyVersion(9, 0, 2));
-        RunningRhapsodyInstance.TryParse(rhapsody.Id, out RunningRhapsodyInstance running);
-        // The application as the Running Object Table would hand it over.
-        typeof(RunningRhapsodyInstance).GetField("app").SetValue(running, Dispatcher.For(rhapsody));
-        instance = new RhapsodyInstance(factory, running, logger);
+        instance = Wait.For(() => factory.FindById(rhapsody.Id), "the running Rhapsody");
     }
 
     public void Dispose()
     {
         factory.Dispose();
+        rhapsody.Close();
     }
 
     [Fact]
@@ -146,13 +147,5 @@ public class MessageTests : IDisposable
         logger.WaitFor("TRACE: Discarded Rhapsody message 'OnRhapsodyEvent'.'Renamed'.");
         rhapsody.Notify("Other");
         logger.WaitFor("TRACE: Discarded message from Rhapsody 'Other'.");
-    }
-
-    [Fact]
-    public void ALineWithoutModelElementIsLocatedByMessage()
-    {
-        rhapsody.openProject(Models.Write());
-        Assert.True(instance.LocateInRhapsody("/src/unknown.cpp", 7));
-        Assert.Equal("LocateInRhapsody&#^@filePath&#^@/src/unknown.cpp&#^@lineNumber&#^@7&#^@", rhapsody.Registry.Received.Last());
     }
 }

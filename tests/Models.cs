@@ -10,12 +10,12 @@ class Motor guid=k1
 ";
 
     /// <summary>Writes the model into a new folder and returns its path.</summary>
-    public static string Write(string text = Demo)
+    public static string Write()
     {
         string folder = Path.Combine(Path.GetTempPath(), "rhapsody-" + Path.GetRandomFileName());
         Directory.CreateDirectory(folder);
         string file = Path.Combine(folder, "Demo.rpy");
-        File.WriteAllText(file, text);
+        File.WriteAllText(file, Demo);
         return file;
     }
 }

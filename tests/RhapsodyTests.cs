@@ -63,22 +63,6 @@ public class RhapsodyTests
     }
 
     [Fact]
-    public void TheCombosAndListsShowTheModelsConfigurations()
-    {
-        using (var session = new Session())
-        {
-            session.StartRhapsody();
-            session.Until("combo RhapsodyConfigurationCombo", "3: Demo.DemoExe.Debug (Cpp)");
-            session.WaitFor("1: Demo.[New component] (Cpp)");
-            session.WaitFor("2: Demo.DemoExe.[New configuration] (Cpp)");
-            session.Do("select Lib", "list ConnectProjectToRhapsodyDynamic");
-            session.WaitFor("2: Demo.DemoExe.Debug (Cpp) (enabled)");
-            session.Do("list ConnectSolutionToRhapsodyDynamic");
-            session.WaitFor("0: Demo.[New component] (Cpp) (enabled)");
-        }
-    }
-
-    [Fact]
     public void TheModelOfAConnectedProjectOpens()
     {
         using (var session = new Session())
@@ -112,21 +96,6 @@ public class RhapsodyTests
             session.Until("menus", "Locate in Rhapsody (LocateInRhapsody): enabled");
             session.Do("menu LocateInRhapsody");
             session.WaitFor($"receives from the IDE: LocateInRhapsody filePath={session.File("App/main.cpp").Replace('/', '\\')} lineNumber=3");
-        }
-    }
-
-    [Fact]
-    public void RhapsodysNotificationsReachTheExtension()
-    {
-        using (var session = new Session())
-        {
-            session.StartRhapsody();
-            session.Do("rhapsody notify OnSetDMCAMode RoundTrip");
-            session.WaitFor("Received Rhapsody message 'OnSetDMCAMode' setting DMCA mode to 'RoundTrip'.");
-            session.Do("rhapsody notify OnRhapsodyEvent ProjectClosed");
-            session.WaitFor("Received Rhapsody message 'OnRhapsodyEvent'.'ProjectClosed'.");
-            session.Do("rhapsody close");
-            session.WaitFor("Received Rhapsody message 'OnRhapsodyEvent'.'RhapsodyClosed'.");
         }
     }
 

@@ -3,14 +3,13 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using IBM.Rhapsody.VisualStudioExtension.RhapsodyManagement;
-using IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement;
 using Xunit;
 
 /// <summary>
 /// Keeps what the extension logs, each line with its level, and waits for lines logged from the
 /// extension's worker threads.
 /// </summary>
-public class TestLogger : IRhapsodyLogger, IVisualStudioLogger
+public class TestLogger : IRhapsodyLogger
 {
     private readonly List<string> lines = new List<string>();
 
@@ -30,7 +29,6 @@ public class TestLogger : IRhapsodyLogger, IVisualStudioLogger
     public void Warning(string message) => Add("WARNING: " + message);
     public void Info(string message) => Add(message);
     public void Trace(string message) => Add("TRACE: " + message);
-    public void SetLoggingFolder(string folder) => Add("FOLDER: " + folder);
 
     /// <summary>The first line that contains the text, once it is logged.</summary>
     public string WaitFor(string text) => Wait.For(() => Lines.FirstOrDefault(x => x.Contains(text)), "a log line with: " + text + "\n" + string.Join("\n", Lines));

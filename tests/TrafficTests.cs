@@ -145,10 +145,12 @@ public class TrafficTests
             session.Do($"edit {session.File("App/Controller.h")} 2", $"save {session.File("App/Controller.h")}");
             string controller = session.WaitFor("roundtripFromIDE(");
             Assert.EndsWith($", {session.File("App/Controller.h").Replace('/', '\\')}, false).", controller);
-            // A new empty file waits until it is saved.
-            session.Do($"add-file App {session.File("App/Gear.h")}");
+            // A new empty file waits until it is saved, and then for its new sibling, until that is saved or closed.
+            session.Do($"add-file App {session.File("App/Gear.h")}", $"add-file App {session.File("App/Gear.cpp")}");
             session.WaitFor("will be exported to Rhapsody after it is saved.");
-            session.Do($"edit {session.File("App/Gear.h")} 1", $"save {session.File("App/Gear.h")}");
+            session.Do($"edit {session.File("App/Gear.cpp")} 1", $"edit {session.File("App/Gear.h")} 1", $"save {session.File("App/Gear.h")}");
+            session.WaitFor("is delayed until the file");
+            session.Do($"close-doc {session.File("App/Gear.cpp")}");
             session.WaitFor("adds Gear in Demo.DemoExe.Debug.");
             session.Do($"remove-file App {session.File("App/Controller.cpp")}");
             session.WaitFor($", {session.File("App/Controller.cpp").Replace('/', '\\')}, false).");

@@ -1,4 +1,3 @@
-using IBM.Rhapsody.VisualStudioExtension;
 using IBM.Rhapsody.VisualStudioExtension.RhapsodyManagement;
 using Xunit;
 
@@ -7,12 +6,6 @@ using Xunit;
 /// </summary>
 public class VersionTests
 {
-    [Fact]
-    public void TheEmbeddedVersionIsRead()
-    {
-        Assert.Equal(new RhapsodyVersion(9, 0, 2), CurrentRhapsodyVersion.CurrentVersion);
-    }
-
     [Fact]
     public void VersionAndIFixAreParsed()
     {

@@ -1,5 +1,3 @@
-using System;
-
 namespace IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement
 {
 	/// <summary>

@@ -213,14 +213,8 @@ namespace Microsoft.VisualStudio.Shell
     {
         public InstalledProductRegistrationAttribute(string productName, string productDetails, string productId)
         {
-            ProductName = productName;
-            ProductDetails = productDetails;
-            ProductId = productId;
         }
 
-        public string ProductName { get; }
-        public string ProductDetails { get; }
-        public string ProductId { get; }
         public int IconResourceID { get; set; }
     }
 
@@ -229,12 +223,7 @@ namespace Microsoft.VisualStudio.Shell
     {
         public ProvideMenuResourceAttribute(string resourceID, int version)
         {
-            ResourceID = resourceID;
-            Version = version;
         }
-
-        public string ResourceID { get; }
-        public int Version { get; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true, Inherited = true)]

@@ -35,7 +35,6 @@ namespace VisualStudioStandIn
         public string FullName => FileName;
         public bool IsOpen => FileName.Length > 0;
         public SolutionBuild SolutionBuild { get; }
-        public object DTE => vs.Dte;
         internal string Directory => Path.GetDirectoryName(FileName);
 
         /// <summary>The projects at the top of the solution, solution folders included.</summary>
