@@ -91,10 +91,10 @@ namespace VisualStudioStandIn
             XDocument document = XDocument.Load(project.FileName);
             var saved = new XElement(ns + "UserProperties", project.Persisting.Where(project.Variables.ContainsKey).Select(x => new XAttribute(x, Convert.ToString(project.Variables[x]))));
             XElement visualStudio = document.Root.Elements(ns + "ProjectExtensions").Elements(ns + "VisualStudio").FirstOrDefault();
+            if (XNode.DeepEquals(visualStudio?.Element(ns + "UserProperties") ?? new XElement(ns + "UserProperties"), saved))
+                return;
             if (visualStudio == null)
                 document.Root.Add(new XElement(ns + "ProjectExtensions", visualStudio = new XElement(ns + "VisualStudio")));
-            else if (XNode.DeepEquals(visualStudio.Element(ns + "UserProperties") ?? new XElement(ns + "UserProperties"), saved))
-                return;
             visualStudio.Elements(ns + "UserProperties").Remove();
             visualStudio.Add(saved);
             document.Save(project.FileName);
