@@ -40,9 +40,11 @@ public class ConnectionTests
             session.Until("combo RhapsodyConfigurationCombo", "1: Demo.[New component] (Cpp)");
             session.Do("combo RhapsodyConfigurationCombo 1", "select Lib");
             session.Until("menus", "Connect Selected Project (ConnectProjectToRhapsody): enabled");
-            session.Do("menu ConnectProjectToRhapsody", "answer OK");
+            session.Do("menu ConnectProjectToRhapsody", "check Add generated files", "answer OK");
             session.WaitFor("Connect the project 'Lib' to a new Rhapsody configuration?");
             session.WaitFor("The project 'Lib' was successfully connected to the Rhapsody model configuration 'Demo.Lib.Lib'.");
+            // The new configuration's generated files are asked for, to be added.
+            session.WaitFor("executes GetGeneratedFiles().");
         }
     }
 

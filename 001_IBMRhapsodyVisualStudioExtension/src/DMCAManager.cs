@@ -55,10 +55,9 @@ namespace IBM.Rhapsody.VisualStudioExtension
             {
                 if (!this.disposed)
                 {
-                    // DocumentClosing is not unsubscribed here; the disposed check in its handler
-                    // keeps it from acting.
                     this.events.DocumentAdded -= VisualStudio_DocumentAdded;
                     this.events.DocumentOpened -= VisualStudio_DocumentOpened;
+                    this.events.DocumentClosing -= VisualStudio_DocumentClosing;
                     this.events.DocumentRemoved -= VisualStudio_DocumentRemoved;
                     this.events.DocumentRenamed -= VisualStudio_DocumentRenamed;
                     this.events.DocumentSaved -= VisualStudio_DocumentSaved;

@@ -149,8 +149,9 @@ namespace IBM.Rhapsody.VisualStudioExtension
                             writer.Write(new string(' ', 15 - (counter.total_milliseconds.ToString().Length)));
                         }
 
-                        // Integer division truncates, so 7 ms over 2 calls shows as 3.
-                        writer.WriteLine(counter.total_milliseconds / counter.calls);
+                        // Integer division truncates, so 7 ms over 2 calls shows as 3; a method
+                        // still running with no completed call shows 0.
+                        writer.WriteLine(counter.calls > 0 ? counter.total_milliseconds / counter.calls : 0);
                     }
 
                     writer.Close();

@@ -137,6 +137,8 @@ namespace IBM.Rhapsody.VisualStudioExtension.Tasks
 					bool addGeneratedFiles;
 					if (confirm(rhapsody, projects, out addGeneratedFiles))
 					{
+						// A choice given to the task overrides the dialog's.
+						if (this.addGeneratedFiles != null) addGeneratedFiles = this.addGeneratedFiles.Value;
 						foreach (IProject project in projects)
 							connectProject(rhapsody, project, addGeneratedFiles);
 					}
@@ -290,7 +292,7 @@ namespace IBM.Rhapsody.VisualStudioExtension.Tasks
 						// The refresh is queued on the task runner, so generated files are added
 						// after this task has finished, not now.
 						if (addGeneratedFiles)
-							taskRunner.AddTask(new RefreshIDEProjectTask(visualStudio, rhapsodyFactory, config.RhapsodyId, config.Guid));
+							taskRunner.AddTask(new RefreshIDEProjectTask(visualStudio, rhapsodyFactory, config.RhapsodyId, cfg.Guid));
 					}
 				}
 				else

@@ -309,9 +309,8 @@ namespace IBM.Rhapsody.VisualStudioExtension.Tasks
             }
             else
             {
-                // The dialog still lists every project passed in, including any that
-                // createRequests dropped.
-                if(!confirm(projects, has64BitRhapsodyProject(requests), out connectToRhapsody))
+                // The dialog lists only the projects that createRequests kept.
+                if(!confirm(requests.Select(x => x.project).ToArray(), has64BitRhapsodyProject(requests), out connectToRhapsody))
                 {
                     return;
                 }

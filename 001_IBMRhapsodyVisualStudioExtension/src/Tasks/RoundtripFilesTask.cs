@@ -44,7 +44,7 @@ namespace IBM.Rhapsody.VisualStudioExtension.Tasks
 						Union(existingFiles.Select(x => x.Project).Distinct());
 
 					// validate multibyte
-					var projectFiles = projects.Select(x => new VisualStudioProjectFiles
+					var projectFiles = projects.Where(x => x != null).Select(x => new VisualStudioProjectFiles
 					{
 						UniqueProjectName = x.UniqueName,
 						Files = newLookup[x].Select(y => y.FullPath).Union(existingLookup[x].

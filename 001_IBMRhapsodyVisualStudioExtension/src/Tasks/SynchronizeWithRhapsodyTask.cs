@@ -15,7 +15,7 @@ namespace IBM.Rhapsody.VisualStudioExtension.Tasks
 
 		/// <summary>
 		/// With names given, only those projects are synced; names that resolve to no project
-		/// become null entries.
+		/// are skipped.
 		/// </summary>
 		public SynchronizeWithRhapsodyTask(IVisualStudioManager visualStudio, IRhapsodyFactory rhapsodyFactory, 
 			bool silentMode, params string[] projectNames)
@@ -45,7 +45,7 @@ namespace IBM.Rhapsody.VisualStudioExtension.Tasks
 			}
 			else
 			{
-				projects = projectNames.Select(x => visualStudio.GetProjectByName(x)).ToArray();
+				projects = projectNames.Select(x => visualStudio.GetProjectByName(x)).Where(x => x != null).ToArray();
 			}
 
 			if (!silentMode)
@@ -58,8 +58,7 @@ namespace IBM.Rhapsody.VisualStudioExtension.Tasks
 
 			foreach (var project in projects)
 			{
-				// Null entries from unresolved names and projects without a connected GUID or
-				// instance are skipped.
+				// Projects without a connected GUID or instance are skipped.
 				if (project != null)
 				{
 					string guid = project.GetConnectedConfigGuid();
@@ -76,8 +75,7 @@ namespace IBM.Rhapsody.VisualStudioExtension.Tasks
 		}
 
 		/// <summary>
-		/// With zero projects the prompt reads "0 projects"; with one, that project's null name
-		/// would throw.
+		/// With zero projects the prompt reads "0 projects".
 		/// </summary>
 		private bool confirmation(IProject[] projects)
 		{

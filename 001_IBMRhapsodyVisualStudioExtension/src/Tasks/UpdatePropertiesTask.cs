@@ -87,8 +87,8 @@ namespace IBM.Rhapsody.VisualStudioExtension.Tasks
 						dir = macros.Expand(dir);
 						dep = lib.Substring(lastSlash + 1);
 					}
-					// Every "-l" is removed, not just a prefix, so "-lfoo" becomes "foo".
-					dep = dep.Replace("-l", "");
+					// Only a leading "-l" is removed, so "-lfoo" becomes "foo".
+					if (dep.StartsWith("-l")) dep = dep.Substring(2);
 				}
 				else
 				{
@@ -111,7 +111,7 @@ namespace IBM.Rhapsody.VisualStudioExtension.Tasks
 							dep = lib.Substring(lastSlash + 1);
 						}
 					}
-					dep = dep.Replace("-l", "");
+					if (dep.StartsWith("-l")) dep = dep.Substring(2);
 				}
 
 				// Empty parts are not added, so an entry without a backslash adds only a
@@ -178,11 +178,11 @@ namespace IBM.Rhapsody.VisualStudioExtension.Tasks
 					foreach (var keyval in keyvals)
 					{
 						// Entries with zero or several '=' are logged and skipped; a repeated key
-						// makes Add throw.
+						// keeps its last value.
 						var lst = keyval.Split('=');
 						if (lst.Length == 2)
 						{
-							macros.Add(lst[0], lst[1]);
+							macros[lst[0]] = lst[1];
 						}
 						else
 						{
