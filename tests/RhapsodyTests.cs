@@ -147,8 +147,11 @@ public class RhapsodyTests
             Wait.Until(() => File.ReadAllText(session.File("Lib/Lib.cpp")) == "// from the model\n", "the updated document");
             session.Do(command + $"LocateInRhapsody;Lib;{session.File("Lib/Lib.cpp")};2");
             session.WaitFor("Locate in Rhapsody failed. The project 'Lib' is not connected to a Rhapsody model.");
-            session.Do(command + $"CloseVisualStudio;{session.File("Demo.sln").Replace('/', '\\')}");
+            // The folder set by Rhapsody takes every level, also those the window leaves out.
+            session.Do("options OutputWindowLoggingLevel Errors", command + $"CloseVisualStudio;{session.File("Demo.sln").Replace('/', '\\')}");
             session.WaitFor("Visual Studio quits.");
+            string log = Directory.GetFiles(logs).Single();
+            Wait.Until(() => File.ReadAllText(log).Contains("data:CloseVisualStudio;"), "the message in the log file");
         }
     }
 }

@@ -60,11 +60,11 @@ namespace IBM.Rhapsody.VisualStudioExtension
 			version = string.Empty;
 			ifix = string.Empty;
 
-			// Checks that a resource ending in VersionNumber.h exists before opening the stream by
-			// its full name.
-			if (Assembly.GetExecutingAssembly().GetManifestResourceNames().FirstOrDefault(x => x.EndsWith("VersionNumber.h")) != null)
+			// Opens the first resource ending in VersionNumber.h, whatever its namespace prefix.
+			string resource = Assembly.GetExecutingAssembly().GetManifestResourceNames().FirstOrDefault(x => x.EndsWith("VersionNumber.h"));
+			if (resource != null)
 			{
-				using (StreamReader reader = new StreamReader(Assembly.GetExecutingAssembly().GetManifestResourceStream("IBM.Rhapsody.VisualStudioExtension.VS2017.VersionNumber.h")))
+				using (StreamReader reader = new StreamReader(Assembly.GetExecutingAssembly().GetManifestResourceStream(resource)))
 				{
 					string[] lines = reader.ReadToEnd().Split('\n');
 

@@ -163,7 +163,11 @@ namespace IBM.Rhapsody.VisualStudioExtension
 
 						item.Converted = false;
 						item.OriginalEncoding = encoding;
-						filesToConvert.Add(item);
+						// EnableButtons counts the list on the UI thread meanwhile.
+						lock (filesToConvert)
+						{
+							filesToConvert.Add(item);
+						}
 
 						Invoke1(addTreeItemDelegate, item);
 					}
@@ -327,12 +331,14 @@ namespace IBM.Rhapsody.VisualStudioExtension
 
 		/// <summary>
 		/// Cancels and waits for the worker tasks so none of them calls Invoke on a form that is
-		/// being disposed.
+		/// being disposed; the form's messages are handled meanwhile, so a worker waiting in Invoke
+		/// can finish.
 		/// </summary>
 		void EncodingConversionTool_FormClosing(object sender, FormClosingEventArgs e)
 		{
 			tokenSource.Cancel();
-			Task.WaitAll(tasks.ToArray());
+			while (!Task.WaitAll(tasks.ToArray(), 50))
+				Application.DoEvents();
 		}
 
 		void EncodingConversionTool_Load(object sender, EventArgs e)
@@ -396,7 +402,11 @@ namespace IBM.Rhapsody.VisualStudioExtension
 		{
 			// Once every found file is converted, Convert is hidden and Continue or Close is shown
 			// depending on how the dialog was started.
-			int needed = filesToConvert.Count(x => !x.Converted);
+			int needed;
+			lock (filesToConvert)
+			{
+				needed = filesToConvert.Count(x => !x.Converted);
+			}
 
 			bool enableConvert = projectsFilesAnalyzed && comboBoxTarget.SelectedItem != null && Checked(treeViewFiles.Nodes).Any(x => x.Tag is FileItem && !((FileItem)x.Tag).Converted);
 
@@ -555,8 +565,8 @@ namespace IBM.Rhapsody.VisualStudioExtension
 
 		/// <summary>
 		/// Renames the file to the first free name.bkN, rewrites the original path in the target
-		/// encoding, then deletes the backup. If a step throws, the backup is left in place and the
-		/// error text is returned.
+		/// encoding, then deletes the backup. If a step throws, the backup is put back in place of
+		/// the file and the error text is returned.
 		/// </summary>
 		protected static bool Convert(FileItem file, Encoding targetEncoding, out string error)
 		{
@@ -587,6 +597,7 @@ namespace IBM.Rhapsody.VisualStudioExtension
 				}
 
 				File.Move(file.FullName, originalFile);
+				tempFile = originalFile;
 
 				// The reader detects the source encoding from the byte order mark.
 				using (StreamReader reader = new StreamReader(originalFile, true))
@@ -626,9 +637,11 @@ namespace IBM.Rhapsody.VisualStudioExtension
 			}
 			finally
 			{
+				// The backup is still there only when the conversion failed.
 				if (File.Exists(tempFile))
 				{
-					File.Delete(tempFile);
+					File.Delete(file.FullName);
+					File.Move(tempFile, file.FullName);
 				}
 			}
 
@@ -646,7 +659,9 @@ namespace IBM.Rhapsody.VisualStudioExtension
 		public static bool Convert(DTE2 dte, VisualStudioProjectFiles[] files, out string error)
 		{
 			error = string.Empty;
-			Encoding singleByte = Encoding.Default;
+			// Exception fallbacks make an unmappable character fail the conversion instead of being
+			// silently replaced.
+			Encoding singleByte = Encoding.GetEncoding(Encoding.Default.CodePage, new EncoderExceptionFallback(), new DecoderExceptionFallback());
 
 			if (!singleByte.IsSingleByte)
 			{
@@ -689,6 +704,13 @@ namespace IBM.Rhapsody.VisualStudioExtension
 				{
 					System.Threading.Thread.Sleep(1);
 				}
+			}
+
+			// A failed analysis leaves files unchecked, so it fails the conversion.
+			if (analyzeTask.IsFaulted)
+			{
+				error = analyzeTask.Exception.InnerException.Message;
+				return false;
 			}
 
 			return true;

@@ -19,13 +19,14 @@ namespace IBM.Rhapsody.VisualStudioExtension
     public class OutputWindowLogger : IVisualStudioLogger, IRhapsodyLogger, IDisposable
     {
         private readonly IVisualStudioGeneralSettings settings;
-        private readonly LoggerWorker worker;
+        private volatile LoggerWorker worker;
         private readonly bool logToOutputWindow;
-        private readonly bool logToFile;
+        private volatile bool logToFile;
 
         /// <summary>
         /// Builds the logger once from the current settings. Without a pane and without an existing
-        /// log folder no worker is created, and every log call after that is a no-op.
+        /// log folder no worker is created, and every log call is a no-op until SetLoggingFolder
+        /// names an existing folder.
         /// </summary>
         public OutputWindowLogger(IServiceProvider serviceProvider, IVisualStudioGeneralSettings settings)
         {
@@ -227,11 +228,18 @@ namespace IBM.Rhapsody.VisualStudioExtension
 
         /// <summary>
         /// The setting is stored at once, but the worker thread switches folders later, in queue
-        /// order. Messages queued earlier still go to the old file.
+        /// order. Messages queued earlier still go to the old file. An existing folder turns file
+        /// logging on, for every level.
         /// </summary>
         public void SetLoggingFolder(string folder)
         {
             this.settings.TroubleshootingLogsFolder = folder;
+            if (Directory.Exists(folder))
+            {
+                if (this.worker == null)
+                    this.worker = new LoggerWorker(null, null, getGreeting());
+                this.logToFile = true;
+            }
             if (this.worker != null)
             {
                 this.worker.SetLoggingFolder(folder);
@@ -366,9 +374,18 @@ namespace IBM.Rhapsody.VisualStudioExtension
                         catch (Exception e)
                         {
                             output.AppendLine($"ERROR: Failed to write to the log file {fileLogger.LogFile}, due to exception: {e.Message}.");
-                            // After a write failure the logger is dropped without Dispose. The
-                            // next entry then creates a new FileLogger with a new file name in the
-                            // same folder.
+                            // After a write failure the logger is closed and dropped. The next
+                            // entry then creates a new FileLogger with a new file name in the same
+                            // folder.
+                            try
+                            {
+                                fileLogger.Dispose();
+                            }
+                            catch
+                            {
+                                // Closing flushes again, which can fail the same way; the file is
+                                // closed all the same.
+                            }
                             fileLogger = null;
                         }
                     }
@@ -482,9 +499,8 @@ namespace IBM.Rhapsody.VisualStudioExtension
                 // moves on.
                 do
                 {
-                    // With hh the hour is on a 12-hour clock, so morning and afternoon runs on the
-                    // same date give the same hour field.
-                    LogFile = Path.Combine(folder, string.Format("{0}.{1}.{2}.txt", VSPackage.LogFilePrefix, DateTime.Now.ToString("yyyy-MM-dd.hh-mm-ss"), processId));
+                    // The hour is on a 24-hour clock, so morning and afternoon runs differ.
+                    LogFile = Path.Combine(folder, string.Format("{0}.{1}.{2}.txt", VSPackage.LogFilePrefix, DateTime.Now.ToString("yyyy-MM-dd.HH-mm-ss"), processId));
                 }
                 while (File.Exists(LogFile));
             }

@@ -47,8 +47,8 @@ namespace IBM.Rhapsody.VisualStudioExtension
             // only, and an item with several file names adds one entry per name.
             if (item.Kind == PhysicalFileKind)
             {
-                // get_FileNames is called with indexes starting at 0 here, up to FileCount - 1.
-                for (short i = 0; i < item.FileCount; i++)
+                // get_FileNames counts from 1, up to FileCount.
+                for (short i = 1; i <= item.FileCount; i++)
                 {
                     files.Add(new SelectedFile { FullPath = item.get_FileNames(i), ProjectName = item.ContainingProject?.Name });
                 }

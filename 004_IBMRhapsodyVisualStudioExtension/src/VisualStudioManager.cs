@@ -660,8 +660,8 @@ namespace IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement
     }
     private static void getFilesForExport(ProjectItem projectItem, List<string> files)
     {
-      // FileNames is indexed from 0 up to FileCount minus 1 here.
-      for (short i = 0; i < projectItem.FileCount; ++i)
+      // FileNames is indexed from 1 up to FileCount.
+      for (short i = 1; i <= projectItem.FileCount; ++i)
       {
         var filePath = projectItem.FileNames[i];
         var parentProject = projectItem.ContainingProject;
@@ -828,7 +828,7 @@ namespace IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement
           // recursively, so the first match in depth order wins.
           if (i.Kind == "{6BB5F8EE-4483-11D3-8BCF-00C04F8EC28C}" && i.FileCount > 0)
           {
-            for (short j = 0; j < i.FileCount; ++j)
+            for (short j = 1; j <= i.FileCount; ++j)
             {
               var p = i.FileNames[j];
               // Paths are compared ignoring case.
