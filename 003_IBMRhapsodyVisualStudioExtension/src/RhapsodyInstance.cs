@@ -1854,7 +1854,7 @@ namespace IBM.Rhapsody.VisualStudioExtension.RhapsodyManagement
         }
 
         /// <summary>
-        /// The name comparison is case-insensitive.
+        /// The name comparison is case-insensitive. Returns null when no element has the name.
         /// </summary>
         static RPModelElement findByName(RPCollection col, string name)
         {
@@ -1870,13 +1870,13 @@ namespace IBM.Rhapsody.VisualStudioExtension.RhapsodyManagement
                         if (string.Compare(el.name, name, true) == 0)
                         {
                             // found
-                            break;
+                            return el;
                         }
                     }
                 }
             }
 
-            return el;
+            return null;
         }
 
         /// <summary>
@@ -1968,14 +1968,16 @@ namespace IBM.Rhapsody.VisualStudioExtension.RhapsodyManagement
         {
             string VisualStudioMajorVersion = string.Empty;
 
-            string[] versionParts = VisualStudioVersion.Split('.');
+            string[] versionParts = VisualStudioVersion?.Split('.');
             if (VisualStudioVersion.NotEmpty() && versionParts.Length > 0)
             {
                 VisualStudioMajorVersion = versionParts[0];
             }
             else
             {
+                // Without a version there is nothing to write.
                 logger.Error($"Unexpected Visual Studio version format '{VisualStudioVersion}'.");
+                return;
             }
 
             string environment = getProperty(cfg, PROPERTY_CG_CONFIGURATION_ENVIRONMENT);

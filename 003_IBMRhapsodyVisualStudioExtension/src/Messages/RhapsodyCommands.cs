@@ -43,13 +43,17 @@ namespace IBM.Rhapsody.VisualStudioExtension.RhapsodyManagement.Messages
         public void ConvertActiveConfigToIDE(string projectName, string projectDirectory)
         {
             // Mutes the message channel while the tool converts the configuration, so messages it
-            // sends during the conversion go unhandled. If the command throws, Mute is not reset
-            // and stays true.
+            // sends during the conversion go unhandled. Mute is reset even if the command throws.
             messageChannel.Mute = true;
-            logger.Trace($"Executing Rhapsody command {COMMAND_CONVERT_ACTIVE_CONFIG_TO_IDE} ({CONVERT_ACTIVE_CONFIG_TO_IDE_VS}, {projectName}, {projectDirectory}).");
-            executeCommand(COMMAND_CONVERT_ACTIVE_CONFIG_TO_IDE, CONVERT_ACTIVE_CONFIG_TO_IDE_VS, projectName, projectDirectory);
-
-            messageChannel.Mute = false;
+            try
+            {
+                logger.Trace($"Executing Rhapsody command {COMMAND_CONVERT_ACTIVE_CONFIG_TO_IDE} ({CONVERT_ACTIVE_CONFIG_TO_IDE_VS}, {projectName}, {projectDirectory}).");
+                executeCommand(COMMAND_CONVERT_ACTIVE_CONFIG_TO_IDE, CONVERT_ACTIVE_CONFIG_TO_IDE_VS, projectName, projectDirectory);
+            }
+            finally
+            {
+                messageChannel.Mute = false;
+            }
         }
 
         public void SetTagValue(string tagName, string value)
