@@ -121,6 +121,9 @@ public class RhapsodyTests
             session.Do("rhapsody send CreateProject rhpProject=Demo rhpComponent=DemoExe rhpComponentID=c9 rhpConfigurationName=Debug rhpConfigurationID=g9 rhpCPU=x86 lang=C++", "answer NewApp");
             session.WaitFor("Creating a new Cpp x86 project.");
             session.WaitFor("WARNING: Failed to complete the project creation. The corresponding Rhapsody configuration g9 was not found.");
+            // The user cancels the New Project dialog.
+            session.Do("rhapsody send CreateProject rhpProject=Demo rhpComponent=DemoExe rhpComponentID=c9 rhpConfigurationName=Debug rhpConfigurationID=g9 rhpCPU=x86 lang=C++", "answer");
+            session.WaitFor("WARNING: The project was not successfully created.");
         }
     }
 

@@ -39,20 +39,21 @@ namespace IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement
 		}
 
 		/// <summary>
-		/// A closing document is captured before the deferred call runs, so FullName and Saved are
-		/// read from it when the queued action executes; a null document is dropped here rather
-		/// than queued.
+		/// FullName and Saved are read while the document is still open, before the deferred call
+		/// runs after the close; a null document is dropped here rather than queued.
 		/// </summary>
 		void documentEvents_DocumentClosing(EnvDTE.Document document)
 		{
 			if(document != null)
 			{
+				string fullName = document.FullName;
+				bool saved = document.Saved;
 				eventHandler.AddEvent(() =>
 				{
 					try
 					{
 						if(DocumentClosing != null)
-							DocumentClosing(document.FullName, document.Saved);
+							DocumentClosing(fullName, saved);
 					}
 					catch(Exception ex)
 					{

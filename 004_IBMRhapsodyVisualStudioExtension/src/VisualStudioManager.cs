@@ -75,9 +75,10 @@ namespace IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement
       projects.Add(project);
       if (createProjectCallback != null)
       {
-        // Captured into a local so the action still has it after CreateNewProject clears the
-        // field.
+        // Captured into a local and taken from the field, which tells CreateNewProject that a
+        // project was added.
         var callback = createProjectCallback;
+        createProjectCallback = null;
         // The returned action is run by the caller rather than here, so the status bar polling and
         // callback happen outside ProjectAdded; null means no creation request is pending.
         return () =>
@@ -107,7 +108,7 @@ namespace IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement
       lock (syncRoot)
       {
         var solutionPath = app.Solution?.FullName;
-        return solutionPath == null ? null : new FileInfo(solutionPath).Directory.FullName;
+        return string.IsNullOrEmpty(solutionPath) ? null : new FileInfo(solutionPath).Directory.FullName;
       }
     }
     //--------------------------------- CreateNewProject -----------------------------------
@@ -132,9 +133,10 @@ namespace IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement
           }
         });
         app.ExecuteCommand("File.NewProject", "");
-        // Blocks while holding syncRoot until the callback fires, so no other locked member of
-        // this class can run until a project is added.
-        createProjectWaitHandle.WaitOne();
+        // When the dialog added a project, ProjectAdded took the callback: this blocks while
+        // holding syncRoot until the callback fires. A cancelled dialog leaves it, and returns null.
+        if (createProjectCallback == null)
+          createProjectWaitHandle.WaitOne();
         // Cleared after the wait so a later unrelated ProjectAdded does not reuse this request's
         // callback.
         createProjectCallback = null;
@@ -150,7 +152,7 @@ namespace IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement
 
         var solution = app.Solution;
         // Opens only when a different file is loaded.
-        if (solution == null || solution.FileName != path) solution.Open(path);
+        if (solution != null && solution.FileName != path) solution.Open(path);
       }
     }
     //--------------------------------- UpdateDocumentFromFile ----------------------------
@@ -1507,7 +1509,7 @@ namespace IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement
     private readonly VisualStudioEvents events;
     private bool disposed;
     private readonly EventWaitHandle createProjectWaitHandle = new AutoResetEvent(false);
-    private Action<VisualStudioProject> createProjectCallback;
+    private volatile Action<VisualStudioProject> createProjectCallback;
     private readonly IVisualStudioLogger logger;
     private readonly object syncRoot = new object();
   }
