@@ -45,9 +45,9 @@ namespace IBM.Rhapsody.VisualStudioExtension.RhapsodyManagement.Messages
             // Mutes the message channel while the tool converts the configuration, so messages it
             // sends during the conversion go unhandled. Mute is reset even if the command throws.
             messageChannel.Mute = true;
+            logger.Trace($"Executing Rhapsody command {COMMAND_CONVERT_ACTIVE_CONFIG_TO_IDE} ({CONVERT_ACTIVE_CONFIG_TO_IDE_VS}, {projectName}, {projectDirectory}).");
             try
             {
-                logger.Trace($"Executing Rhapsody command {COMMAND_CONVERT_ACTIVE_CONFIG_TO_IDE} ({CONVERT_ACTIVE_CONFIG_TO_IDE_VS}, {projectName}, {projectDirectory}).");
                 executeCommand(COMMAND_CONVERT_ACTIVE_CONFIG_TO_IDE, CONVERT_ACTIVE_CONFIG_TO_IDE_VS, projectName, projectDirectory);
             }
             finally
