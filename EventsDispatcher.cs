@@ -173,12 +173,12 @@ namespace IBM.Rhapsody.VisualStudioExtension
 		/// A design tool starting up is handled like a solution opening: the reconnect pass links
 		/// projects again.
 		/// </summary>
-		private void RhapsodyFactory_NotifyRhapsodyOpened(IRhapsodyInstance obj)
+		private void RhapsodyFactory_NotifyRhapsodyOpened(IRhapsodyInstance rhapsody)
 		{
 			Reconnect();
 		}
 
-		private void RhapsodyFactory_NotifyRhapsodyClosed(IRhapsodyInstance obj)
+		private void RhapsodyFactory_NotifyRhapsodyClosed(IRhapsodyInstance rhapsody)
 		{
 			taskRunner.AddTask(new RefreshUITask(visualStudio));
 		}
@@ -229,7 +229,7 @@ namespace IBM.Rhapsody.VisualStudioExtension
 		/// Handlers with empty bodies stay subscribed; they are listed in Dispose too, so removing
 		/// one means removing both lines.
 		/// </summary>
-		private void RhapsodyFactory_NotifyRhapsodyClosing(IRhapsodyInstance obj)
+		private void RhapsodyFactory_NotifyRhapsodyClosing(IRhapsodyInstance rhapsody)
 		{
 		}
 
