@@ -87,18 +87,18 @@ namespace IBM.Rhapsody.VisualStudioExtension
         /// <summary>
         /// Gets the selected text and associated file.
         /// </summary>
-        public static bool GetSelectedText(this DTE dte, out string ProjectName, out string FileName, out int lineNumner)
+        public static bool GetSelectedText(this DTE dte, out string ProjectName, out string FileName, out int lineNumber)
         {
             ProjectName = string.Empty;
             FileName = string.Empty;
             // When there is no text selection, the method returns false and the outputs stay at
             // empty strings and -1.
-            lineNumner = -1;
+            lineNumber = -1;
             Document document = dte.ActiveDocument;
             if (document?.Selection is TextSelection selection)
             {
                 FileName = document.FullName;
-                lineNumner = selection.CurrentLine;
+                lineNumber = selection.CurrentLine;
                 ProjectName = document.ProjectItem?.ContainingProject?.Name ?? string.Empty;
                 return true;
             }

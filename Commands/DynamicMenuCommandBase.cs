@@ -32,15 +32,15 @@ namespace IBM.Rhapsody.VisualStudioExtension.Commands
         }
 
         private void OnInvokedDynamicItem(object sender, EventArgs args) {
-            var evenemer = (DynamicItemMenuCommand)sender;
+            var menuCommand = (DynamicItemMenuCommand)sender;
             // Checked items are never invoked. Every status path below sets Checked to false, so
             // this check only matters if something else sets it.
-            if (evenemer.Checked) return; // this's the active selection
+            if (menuCommand.Checked) return; // this's the active selection
             // A zero match means the root item, which is index 0.
-            int index = evenemer.MatchedCommandId == 0 ? 0 : evenemer.MatchedCommandId - this.commandId;
+            int index = menuCommand.MatchedCommandId == 0 ? 0 : menuCommand.MatchedCommandId - this.commandId;
             if (index >= 0 && index < this.items.Length) {
                 try {
-                    this.Invoke(index, evenemer.Text);
+                    this.Invoke(index, menuCommand.Text);
                 }
                 catch (Exception ex) {
                     notification?.Logger?.Error(ex);
@@ -50,41 +50,41 @@ namespace IBM.Rhapsody.VisualStudioExtension.Commands
         }
         private void OnBeforeQueryStatusDynamicItem(object sender, EventArgs args)
         {
-            var evenemer = (DynamicItemMenuCommand)sender;
+            var menuCommand = (DynamicItemMenuCommand)sender;
 
             // The root query comes first when the menu opens, so the list is rebuilt only there.
             // Later item queries reuse it, keeping all indexes consistent within one opening.
-            if (evenemer.MatchedCommandId == 0) {
+            if (menuCommand.MatchedCommandId == 0) {
                 // A null result from GetItems is treated as an empty list.
                 this.items = this.GetItems() ?? new string[0];
                 if (this.items.Length != 0) {
-                    evenemer.Text = this.items[0];
-                    evenemer.Enabled = this.IsEnabled(0, this.items[0]);
-                    evenemer.Checked = false;
-                    evenemer.Visible = true;
+                    menuCommand.Text = this.items[0];
+                    menuCommand.Enabled = this.IsEnabled(0, this.items[0]);
+                    menuCommand.Checked = false;
+                    menuCommand.Visible = true;
                 } else {
                     // An empty list hides even the root placeholder.
-                    evenemer.Text = string.Empty;
-                    evenemer.Enabled = false;
-                    evenemer.Checked = false;
-                    evenemer.Visible = false;
+                    menuCommand.Text = string.Empty;
+                    menuCommand.Enabled = false;
+                    menuCommand.Checked = false;
+                    menuCommand.Visible = false;
                 }
             } else {
-                int index = evenemer.MatchedCommandId - this.commandId;
+                int index = menuCommand.MatchedCommandId - this.commandId;
                 if (index >= 0 && index < this.items.Length) {
-                    evenemer.Text = this.items[index];
-                    evenemer.Enabled = this.IsEnabled(index, this.items[index]);
-                    evenemer.Checked = false;
-                    evenemer.Visible = true;
+                    menuCommand.Text = this.items[index];
+                    menuCommand.Enabled = this.IsEnabled(index, this.items[index]);
+                    menuCommand.Checked = false;
+                    menuCommand.Visible = true;
                 } else {
-                    evenemer.Enabled = false;
-                    evenemer.Text = string.Empty;
-                    evenemer.Checked = false;
-                    evenemer.Visible = false;
+                    menuCommand.Enabled = false;
+                    menuCommand.Text = string.Empty;
+                    menuCommand.Checked = false;
+                    menuCommand.Visible = false;
                 }
             }
             // Reset so that the next query without a match is read as the root.
-            evenemer.MatchedCommandId = 0;
+            menuCommand.MatchedCommandId = 0;
         }
 
         #region abstract methods

@@ -21,8 +21,8 @@ namespace IBM.Rhapsody.VisualStudioExtension.Commands
         /// </summary>
         protected override bool IsEnabled() {
             if (Utilities.GetSelectedText(this.dte,
-                out string fullPathName, out string projectName, out int line)) {
-                return ext.CanLocateInRhapsody(fullPathName, projectName, line);
+                out string projectName, out string fullPathName, out int line)) {
+                return ext.CanLocateInRhapsody(projectName, fullPathName, line);
             }
             return false;
         }
@@ -33,8 +33,8 @@ namespace IBM.Rhapsody.VisualStudioExtension.Commands
         /// </summary>
         protected override void Invoke() {
             if (Utilities.GetSelectedText(this.dte,
-                out string fullPathName, out string projectName, out int line)) {
-                ext.LocateInRhapsody(fullPathName, projectName, line);
+                out string projectName, out string fullPathName, out int line)) {
+                ext.LocateInRhapsody(projectName, fullPathName, line);
             }
         }
 
