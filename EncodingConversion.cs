@@ -291,11 +291,11 @@ namespace IBM.Rhapsody.VisualStudioExtension
 
 					foreach (TreeNode node in nodes)
 					{
-						FileItem item2 = node.Tag as FileItem;
+						FileItem fileItem = node.Tag as FileItem;
 
-						if (item2 != null)
+						if (fileItem != null)
 						{
-							files.Add(item2);
+							files.Add(fileItem);
 							treeNodes.Add(node);
 						}
 					}
@@ -506,13 +506,13 @@ namespace IBM.Rhapsody.VisualStudioExtension
 		/// </summary>
 		private static void GetCorCppProjects(Project project, List<Project> list)
 		{
-			if (project.Kind == "{66A26720-8FB5-11D2-AA7E-00C04F688DDE}")
+			if (project.Kind == Constants.vsProjectKindSolutionItems)
 			{
 				if (project.ProjectItems != null)
 				{
 					foreach (ProjectItem item in project.ProjectItems)
 					{
-						if (item.Kind == "{66A26722-8FB5-11D2-AA7E-00C04F688DDE}")
+						if (item.Kind == Constants.vsProjectItemKindSolutionItems)
 						{
 							if (item.SubProject != null)
 							{

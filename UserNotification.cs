@@ -2,6 +2,7 @@ using System;
 using System.Windows.Forms;
 using IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement;
 using IBM.Rhapsody.VisualStudioExtension.VS2017;
+using Microsoft.VisualStudio;
 using Microsoft.VisualStudio.Shell;
 #pragma warning disable VSTHRD010 // Invoke single-threaded types on Main thread
 
@@ -33,10 +34,10 @@ namespace IBM.Rhapsody.VisualStudioExtension
 
         public bool ShowOkCancel(string message)
         {
-            // The result 1 is IDOK. Cancel or closing the box returns false.
+            // Cancel or closing the box returns false.
             return (VsShellUtilities.ShowMessageBox(serviceProvider, message, "Rhapsody Extension",
                 Microsoft.VisualStudio.Shell.Interop.OLEMSGICON.OLEMSGICON_QUERY, Microsoft.VisualStudio.Shell.Interop.OLEMSGBUTTON.OLEMSGBUTTON_OKCANCEL,
-                Microsoft.VisualStudio.Shell.Interop.OLEMSGDEFBUTTON.OLEMSGDEFBUTTON_FIRST) == 1);
+                Microsoft.VisualStudio.Shell.Interop.OLEMSGDEFBUTTON.OLEMSGDEFBUTTON_FIRST) == (int)VSConstants.MessageBoxResult.IDOK);
         }
 
         /// <summary>
@@ -50,13 +51,13 @@ namespace IBM.Rhapsody.VisualStudioExtension
                 Microsoft.VisualStudio.Shell.Interop.OLEMSGICON.OLEMSGICON_QUERY, Microsoft.VisualStudio.Shell.Interop.OLEMSGBUTTON.OLEMSGBUTTON_YESNOCANCEL,
                 Microsoft.VisualStudio.Shell.Interop.OLEMSGDEFBUTTON.OLEMSGDEFBUTTON_THIRD);
 
-            // 6 is IDYES and 7 is IDNO. Any other result, such as Cancel or closing the box, gives
-            // null.
-            if (result == 7) // No
+            // Yes gives true and No false. Any other result, such as Cancel or closing the box,
+            // gives null.
+            if (result == (int)VSConstants.MessageBoxResult.IDNO)
             {
                 return false;
             }
-            if (result == 6) // yes
+            if (result == (int)VSConstants.MessageBoxResult.IDYES)
             {
                 return true;
             }
