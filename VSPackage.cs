@@ -71,9 +71,9 @@ namespace IBM.Rhapsody.VisualStudioExtension
                 // We don't want to wait until C# is supported before creating the IRhapsodyExtension, because a C# user could have
                 // started creating a C# project, before C# support is enabled. The file may then be open in Rhapsody already, which
                 // will mean that the Connect command will not be enabled.
-                IRhapsodyFactory contractor = RhapsodyManagerFactory.Create(settings, logger, PackageVersion);
+                IRhapsodyFactory rhapsodyFactory = RhapsodyManagerFactory.Create(settings, logger, PackageVersion);
                 IVisualStudioManager visualStudioManager = VisualStudioManagerFactory.Create(dte, userNotification, new CppUserSettings(), logger);
-                extension = RhapsodyExtensionFactory.Create(visualStudioManager, contractor);
+                extension = RhapsodyExtensionFactory.Create(visualStudioManager, rhapsodyFactory);
                 logger.Info("Supporting Visual Studio projects in C and C++.");
 
 
