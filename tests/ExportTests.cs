@@ -78,7 +78,9 @@ public class ExportTests
         using (var session = new Session())
         {
             session.ConnectApp();
-            session.Do("select Lib", "menu ConnectProjectToRhapsodyDynamic 0", "answer OK");
+            session.Do("select Lib");
+            session.Until("list ConnectProjectToRhapsodyDynamic", "0: Demo.[New component] (Cpp) (enabled)");
+            session.Do("menu ConnectProjectToRhapsodyDynamic 0", "answer OK");
             session.WaitFor("The project 'Lib' was successfully connected");
             session.Do("select Lib");
             session.Until("menus", "Export Selected Projects (ExportProjectToRhapsody): enabled");
@@ -102,7 +104,10 @@ public class ExportTests
             session.Until("menus", "Synchronize Selected Projects (SynchronizeProject): enabled");
             session.Do("menu SynchronizeProject", "answer OK");
             session.WaitFor("roundtrips Controller in Demo.DemoExe.Debug.");
-            session.Do("select Lib", "menu ConnectProjectToRhapsodyDynamic 0", "answer OK");
+            session.WaitFor("executes GetGeneratedFiles().");
+            session.Do("select Lib");
+            session.Until("list ConnectProjectToRhapsodyDynamic", "0: Demo.[New component] (Cpp) (enabled)");
+            session.Do("menu ConnectProjectToRhapsodyDynamic 0", "answer OK");
             session.WaitFor("The project 'Lib' was successfully connected");
             session.Until("menus", "Synchronize Solution (SynchronizeSolution): enabled");
             session.Do("menu SynchronizeSolution", "answer OK");

@@ -64,6 +64,9 @@ public sealed class Session : IDisposable
         WaitFor("Found a running Rhapsody instance");
         Do($"rhapsody open {File("Model/Demo.rpy")}");
         WaitFor("Received Rhapsody message 'OnRhapsodyEvent'.'ProjectOpened'.");
+        // The model's configurations are offered for reconnection: until that has run, the
+        // commands are disabled.
+        WaitFor("GetProperty 'VisualStudio.DefaultEnvironments.CleanIDETagsWhileDisconnect'");
     }
 
     /// <summary>Connects the active project, App, to the configuration Demo.DemoExe.Debug.</summary>

@@ -144,7 +144,9 @@ public class StartTests
         using (var session = new Session())
         {
             // No configuration is chosen: the connection fails.
-            session.Do("select Lib", "menu ConnectProjectToRhapsody");
+            session.Do("select Lib");
+            session.Until("menus", "Connect Selected Project (ConnectProjectToRhapsody): enabled");
+            session.Do("menu ConnectProjectToRhapsody");
             session.WaitFor("Message box \"Rhapsody Extension\" (info): Object reference not set to an instance of an object [OK]");
         }
     }
