@@ -9,7 +9,7 @@ namespace IBM.Rhapsody.VisualStudioExtension.RhapsodyManagement
         public readonly string SolutionFileName;
         public readonly string ProjectDirectory;
         public readonly bool Project64Bit;
-        public readonly string VisualStduioVersion;
+        public readonly string VisualStudioVersion;
         /// <summary>
         /// Runs the conversion of the active configuration to an IDE configuration first.
         /// </summary>
@@ -27,7 +27,7 @@ namespace IBM.Rhapsody.VisualStudioExtension.RhapsodyManagement
             SolutionFileName = solutionFileName;
             ProjectDirectory = projectDirectory;
             Project64Bit = project64Bit;
-            VisualStduioVersion = visualStudioVersion;
+            VisualStudioVersion = visualStudioVersion;
             ConvertConfigToVisualStudio = convertConfigToVisualStudio;
             ShowTabConfiguration = showTabConfiguration;
             UpdateConfigDirectory = updateConfigDirectory;

@@ -36,8 +36,8 @@ namespace IBM.Rhapsody.VisualStudioExtension.RhapsodyManagement
         IRhapsodyConfiguration[] GetConfigurations();
         IRhapsodyConfiguration GetConfiguration(string guid);
         bool LocateInRhapsody(string filePath, int lineNumber);
-        ConnectionResponse ConnectCorCpp(IRhapsodyConfiguration config, CorCppConnectionRequest requiest);
-        ConnectionResponse ConnectCSharp(IRhapsodyConfiguration config, CSharpConnectionRequest requiest);
+        ConnectionResponse ConnectCorCpp(IRhapsodyConfiguration config, CorCppConnectionRequest request);
+        ConnectionResponse ConnectCSharp(IRhapsodyConfiguration config, CSharpConnectionRequest request);
 
         void Disconnect(string configGuid);
 

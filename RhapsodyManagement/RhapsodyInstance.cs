@@ -162,13 +162,10 @@ namespace IBM.Rhapsody.VisualStudioExtension.RhapsodyManagement
 
                 try
                 {
-                    IRPConfiguration rhpConfig;
-                    rhpConfig = getRhapsodyConfigurationByGuid(configuration.Guid);
+                    IRPConfiguration rhpConfig = getRhapsodyConfigurationByGuid(configuration.Guid);
                     if (rhpConfig != null)
                     {
-                        RPTag tag;
-
-                        tag = rhpConfig.getTag(TAG_IDE_SOLUTION);
+                        RPTag tag = rhpConfig.getTag(TAG_IDE_SOLUTION);
                         if (tag != null)
                         {
                             string value = tag.value;
@@ -180,7 +177,7 @@ namespace IBM.Rhapsody.VisualStudioExtension.RhapsodyManagement
                                 }
                                 else
                                 {
-                                    var project = (IRPProject)rhpConfig.project;
+                                    var project = rhpConfig.project;
                                     if (project != null)
                                     {
                                         string projectCWD = project.currentDirectory;
@@ -213,7 +210,7 @@ namespace IBM.Rhapsody.VisualStudioExtension.RhapsodyManagement
                                 }
                                 else
                                 {
-                                    var project = (IRPProject)rhpConfig.project;
+                                    var project = rhpConfig.project;
                                     if (project != null)
                                     {
                                         string projectCWD = project.currentDirectory;
@@ -711,8 +708,7 @@ namespace IBM.Rhapsody.VisualStudioExtension.RhapsodyManagement
                         var component = project.findElementByGUID(ComponentGuid) as IRPComponent;
                         if (component != null)
                         {
-                            RPConfiguration config = null;
-                            config = component.findConfiguration(Name);
+                            RPConfiguration config = component.findConfiguration(Name);
 
                             int index = 0;
                             while (config != null)
@@ -801,7 +797,7 @@ namespace IBM.Rhapsody.VisualStudioExtension.RhapsodyManagement
                             connectCorCpp(rhpConfig, request);
 
                             commands.SetTagValue(TAG_IDE_SOLUTION, request.SolutionFileName);
-                            setIDEVersion(rhpConfig, request.VisualStduioVersion);
+                            setIDEVersion(rhpConfig, request.VisualStudioVersion);
 
                             // update project directory
                             if (request.UpdateConfigDirectory)
@@ -873,7 +869,7 @@ namespace IBM.Rhapsody.VisualStudioExtension.RhapsodyManagement
                             connectCSharp(rhpConfig, request.ProjectName, true);
 
                             commands.SetTagValue(TAG_IDE_SOLUTION, request.SolutionFileName);
-                            setIDEVersion(rhpConfig, request.VisualStduioVersion);
+                            setIDEVersion(rhpConfig, request.VisualStudioVersion);
 
                             // update project directory
                             if (request.UpdateConfigDirectory)
@@ -1009,15 +1005,13 @@ namespace IBM.Rhapsody.VisualStudioExtension.RhapsodyManagement
                     var config = getRhapsodyConfigurationByGuid(configGuid);
                     if (config != null)
                     {
-                        string envVal = string.Empty;
-                        envVal = getProperty(config, PROPERTY_VS_CLEAN_ON_DISCONNECT);
+                        string envVal = getProperty(config, PROPERTY_VS_CLEAN_ON_DISCONNECT);
                         // An empty property value counts as "True", so tags are cleared unless the
                         // property explicitly says otherwise.
                         if (envVal.IsEmpty() || envVal.CompareCaseInsensitive(PROPERTY_VALUE_TRUE))
                         {
                             logger.Trace($"Clearing active configuration tags IDEName, {TAG_IDE_PROJECT}, {TAG_IDE_WORKSPACE}, {TAG_IDE_SOLUTION}");
-                            RPTag tag = null;
-                            tag = config.getTag("IDEName");
+                            RPTag tag = config.getTag("IDEName");
                             if (tag != null)
                             {
                                 tag.value = string.Empty;
@@ -2009,8 +2003,7 @@ namespace IBM.Rhapsody.VisualStudioExtension.RhapsodyManagement
 
         bool overrideCppProperties(IRPConfiguration cfg)
         {
-            string envVar = string.Empty;
-            envVar = getProperty(cfg, PROPERTY_VS_OVERRIDE_ON_CONNECT);
+            string envVar = getProperty(cfg, PROPERTY_VS_OVERRIDE_ON_CONNECT);
 
             // Empty counts as true, the same as for the clean-on-disconnect property.
             return envVar.IsEmpty() || envVar.CompareCaseInsensitive(PROPERTY_VALUE_TRUE);

@@ -67,14 +67,14 @@ namespace IBM.Rhapsody.VisualStudioExtension.RhapsodyManagement
         }
 
 
-        private void InstanceManager_RhapsodyOpened(IRhapsodyInstance obj)
+        private void InstanceManager_RhapsodyOpened(IRhapsodyInstance rhapsody)
         {
-            NotifyRhapsodyOpened?.Invoke(obj);
+            NotifyRhapsodyOpened?.Invoke(rhapsody);
         }
 
-        private void InstanceManager_RhapsodyClosed(IRhapsodyInstance obj)
+        private void InstanceManager_RhapsodyClosed(IRhapsodyInstance rhapsody)
         {
-            NotifyRhapsodyClosed?.Invoke(obj);
+            NotifyRhapsodyClosed?.Invoke(rhapsody);
         }
 
         #region Exposed API for Instances
@@ -324,9 +324,9 @@ namespace IBM.Rhapsody.VisualStudioExtension.RhapsodyManagement
             SetActiveProject?.Invoke(instance, projectName);
         }
 
-        internal void InvokeSetActiveConfiguration(RhapsodyInstance instance, string cofigurationFullName)
+        internal void InvokeSetActiveConfiguration(RhapsodyInstance instance, string configurationFullName)
         {
-            SetActiveConfiguration?.Invoke(instance, cofigurationFullName);
+            SetActiveConfiguration?.Invoke(instance, configurationFullName);
         }
 
         internal void InvokeConnectActiveProject(RhapsodyInstance instance)

@@ -167,7 +167,6 @@ namespace IBM.Rhapsody.VisualStudioExtension.RhapsodyManagement.Messages
 
         private void executeCommand(string commandType, RPCollection arguments, out RPCollection results)
         {
-            results = null;
             // This collection is only a starting value; the COM call's out parameter replaces it.
             results = app.createNewCollection();
             app.ExecuteCommand(commandType, arguments, out results);
