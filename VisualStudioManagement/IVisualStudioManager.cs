@@ -1,9 +1,11 @@
+using System;
+
 namespace IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement
 {
     /// <summary>
     /// Handler for document events that carry only the document.
     /// </summary>
-    public delegate void DocumentAction(global::IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement.IDocument document);
+    public delegate void DocumentAction(IDocument document);
     /// <summary>
     /// Receives the document's full name and whether it was saved when closing began.
     /// </summary>
@@ -11,13 +13,13 @@ namespace IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement
     /// <summary>
     /// Receives the document under its new name and the name it had before.
     /// </summary>
-    public delegate void DocumentRenamedAction(global::IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement.IDocument document, string oldName);
+    public delegate void DocumentRenamedAction(IDocument document, string oldName);
     /// <summary>
     /// A document as the manager reports it, tied to the project that holds it.
     /// </summary>
     public interface IDocument
     {
-        global::IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement.IProject Project
+        IProject Project
         {
             get;
         }
@@ -85,7 +87,7 @@ namespace IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement
         /// Empty string when the project is not connected.
         /// </summary>
         string GetConnectedConfigGuid();
-        global::IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement.IRhapsodyData RhapsodyData
+        IRhapsodyData RhapsodyData
         {
             get;
         }
@@ -95,17 +97,17 @@ namespace IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement
         string CppEntryPoint();
         bool CorCppHasEntryPoint();
         string CppPrecompilerHeaderInclude();
-        void ConnectToRhapsodyCorCpp(string ConfigurationGuid, string ConfigurationFullName, string RelativeOrAbsoluteProjectPath, global::IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement.VsRhapsodyLangauge RhapsodyLaguage, string[] SpecificationExtensions, string[] ImplementationExtensions);
-        void ConnectToRhapsodyCSharp(string ConfigurationGuid, string ConfigurationFullName, string RelativeOrAbsoluteProjectPath, global::IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement.VsRhapsodyLangauge RhapsodyLaguage);
+        void ConnectToRhapsodyCorCpp(string ConfigurationGuid, string ConfigurationFullName, string RelativeOrAbsoluteProjectPath, VsRhapsodyLangauge RhapsodyLaguage, string[] SpecificationExtensions, string[] ImplementationExtensions);
+        void ConnectToRhapsodyCSharp(string ConfigurationGuid, string ConfigurationFullName, string RelativeOrAbsoluteProjectPath, VsRhapsodyLangauge RhapsodyLaguage);
         /// <summary>
         /// The extension lists filter the file names the manager returns. Matching is on the
         /// lower-cased extension.
         /// </summary>
         string[] GetCorCppFilesForExport(string[] specExtensions, string[] implExtensions);
         string GetCSharpFileForExport();
-        global::IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement.IDocument[] GetCorCppFiles(string[] specificationExtensions, string[] implementationExtensions);
+        IDocument[] GetCorCppFiles(string[] specificationExtensions, string[] implementationExtensions);
         string[] GetCppAdditionalIncludeDirectories();
-        void SetCppBuildSettings(string[] additionalIncludes, string[] preprocessorDefs, global::IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement.VisualStudioCppExceptionHandling exceptionHandling, string[] additionalLibraryDirectories, string[] additionalDependencies, string[] buildDependencies);
+        void SetCppBuildSettings(string[] additionalIncludes, string[] preprocessorDefs, VisualStudioCppExceptionHandling exceptionHandling, string[] additionalLibraryDirectories, string[] additionalDependencies, string[] buildDependencies);
         string[] GetCppPreprocessorDefinitions();
         string[] GetCppUndefinePreprocessorDefinitions();
         bool ChangeTo64Bit();
@@ -123,7 +125,7 @@ namespace IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement
         /// Returns the result flag, with the entry point, build target type and platform name as
         /// out values.
         /// </summary>
-        bool GetCorCppEntryPoint(out string entryPoint, out global::IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement.VsBuildTargetType buildTargetType, out string platformName);
+        bool GetCorCppEntryPoint(out string entryPoint, out VsBuildTargetType buildTargetType, out string platformName);
     }
     /// <summary>
     /// Connection settings stored for one project. The setters only change values in memory, and
@@ -184,16 +186,16 @@ namespace IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement
     /// </summary>
     public interface IVisualStudioEvents
     {
-        event System.Action SolutionOpened;
-        event System.Action SolutionClosed;
-        event global::IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement.DocumentAction DocumentSaved;
-        event global::IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement.DocumentAction DocumentOpened;
-        event global::IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement.DocumentClosingAction DocumentClosing;
-        event global::IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement.DocumentAction WindowActivated;
-        event global::IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement.DocumentAction DocumentAdded;
-        event global::IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement.DocumentAction DocumentRemoved;
-        event global::IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement.DocumentRenamedAction DocumentRenamed;
-        event System.Action ApplicationActivated;
+        event Action SolutionOpened;
+        event Action SolutionClosed;
+        event DocumentAction DocumentSaved;
+        event DocumentAction DocumentOpened;
+        event DocumentClosingAction DocumentClosing;
+        event DocumentAction WindowActivated;
+        event DocumentAction DocumentAdded;
+        event DocumentAction DocumentRemoved;
+        event DocumentRenamedAction DocumentRenamed;
+        event Action ApplicationActivated;
         event ProjectRenamedAction ProjectRenamed;
         event ProjectAction ProjectRemoved;
         event ProjectAction ProjectAdded;
@@ -204,7 +206,7 @@ namespace IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement
     /// </summary>
     public interface IVisualStudioLogger
     {
-        void Error(System.Exception exception);
+        void Error(Exception exception);
         void Error(string message);
         void Warning(string message);
         void Info(string message);
@@ -215,33 +217,33 @@ namespace IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement
     /// Main entry point for the editor integration. It also provides the dialogs of IVisualStudioUI
     /// and must be disposed when no longer needed.
     /// </summary>
-    public interface IVisualStudioManager : global::IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement.IVisualStudioUI, System.IDisposable
+    public interface IVisualStudioManager : IVisualStudioUI, IDisposable
     {
-        global::IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement.IVisualStudioLogger Logger
+        IVisualStudioLogger Logger
         {
             get;
         }
-        global::IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement.IVisualStudioEvents Events
+        IVisualStudioEvents Events
         {
             get;
         }
         /// <summary>
         /// Looks a project up by the GUID of the model configuration it is linked to.
         /// </summary>
-        global::IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement.IProject GetProjectByRhapsodyConfigurationGuid(string configGUID);
-        void Build(global::IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement.VisualStudioBuildType buildType, global::IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement.IProject project);
+        IProject GetProjectByRhapsodyConfigurationGuid(string configGUID);
+        void Build(VisualStudioBuildType buildType, IProject project);
         void BringToFrontAsync();
         void OpenSolution(string fullPath);
-        global::IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement.IProject[] GetProjects();
-        global::IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement.IProject[] GetConnectedProjects();
-        global::IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement.IProject[] GetDisconnectedProjects();
+        IProject[] GetProjects();
+        IProject[] GetConnectedProjects();
+        IProject[] GetDisconnectedProjects();
         /// <summary>
         /// Takes any number of project names, passed as a params array.
         /// </summary>
         bool IsConnected(params string[] projectNames);
         bool HasConnectedProjects();
-        global::IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement.IProject GetProjectByName(string projectName);
-        global::IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement.IProject GetProjectByPath(string pathToProject);
+        IProject GetProjectByName(string projectName);
+        IProject GetProjectByPath(string pathToProject);
         string[] GetProjectNames();
         bool HasProjects();
         bool HasSolution();
@@ -250,15 +252,15 @@ namespace IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement
         {
             get;
         }
-        global::IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement.IProject CreateNewProject(global::IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement.VsProjectLangauge langauge, bool x64);
+        IProject CreateNewProject(VsProjectLangauge langauge, bool x64);
         /// <summary>
         /// Saves modified documents for the given model configurations and returns the affected
         /// documents through files.
         /// </summary>
-        void SaveDirtyDocuments(string[] rhapsodyConfigurations, out global::IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement.IDocument[] files);
+        void SaveDirtyDocuments(string[] rhapsodyConfigurations, out IDocument[] files);
         void BuildSolution();
         void UpdateDocumentFromFile(string documentPath, string contentFile);
-        global::IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement.IDocument ActiveDocument
+        IDocument ActiveDocument
         {
             get;
         }
@@ -272,7 +274,7 @@ namespace IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement
         /// <summary>
         /// silentMode is passed to the dialog together with the project file lists.
         /// </summary>
-        bool ShowConvertToAnsi(global::IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement.VisualStudioProjectFiles[] files, bool silentMode);
+        bool ShowConvertToAnsi(VisualStudioProjectFiles[] files, bool silentMode);
         /// <summary>
         /// The out flag reports the user's choice about adding generated files to the project.
         /// </summary>
@@ -288,8 +290,8 @@ namespace IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement
         /// </summary>
         bool ShowExportDialog(string message, bool showConnectOption, ref bool connectToRhapsody);
     }
-    public delegate void ProjectAction(global::IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement.IProject project);
-    public delegate void ProjectRenamedAction(global::IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement.IProject project, string oldName);
+    public delegate void ProjectAction(IProject project);
+    public delegate void ProjectRenamedAction(IProject project, string oldName);
     /// <summary>
     /// Unknown = 0 is the default value of each of these enums.
     /// </summary>

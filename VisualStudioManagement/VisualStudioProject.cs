@@ -1,3 +1,4 @@
+using System.IO;
 using System.Linq;
 
 namespace IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement
@@ -6,36 +7,30 @@ namespace IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement
     /// Creates the manager behind the IVisualStudioManager interface, so callers never depend on
     /// the concrete VisualStudioManager type.
     /// </summary>
-    public class VisualStudioManagerFactory : object
+    public class VisualStudioManagerFactory
     {
         public static IVisualStudioManager Create(EnvDTE80.DTE2 dte, IVisualStudioUI ui, IVisualStudioCppUserSettings userSettings, IVisualStudioLogger logger)
         {
             return new VisualStudioManager(dte, ui, userSettings, logger);
-        }
-        public VisualStudioManagerFactory()
-        {
         }
     }
     /// <summary>
     /// Pairs a project's unique name with its file list. Arrays of these are passed to
     /// ShowConvertToAnsi.
     /// </summary>
-    public class VisualStudioProjectFiles : object
+    public class VisualStudioProjectFiles
     {
         public string UniqueProjectName;
         public string[] Files;
-        public VisualStudioProjectFiles()
-        {
-        }
     }
     /// <summary>
     /// Wraps one EnvDTE project and forwards most work to the owning manager, passing the wrapped
     /// project along. It keeps per-project connection data in its own RhapsodyData instance.
     /// </summary>
-    internal class VisualStudioProject : global::IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement.IProject
+    internal class VisualStudioProject : IProject
     {
-        private readonly global::EnvDTE.Project project;
-        private readonly global::IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement.RhapsodyData rhapsodyData;
+        private readonly EnvDTE.Project project;
+        private readonly RhapsodyData rhapsodyData;
         private readonly VisualStudioManager manager;
         private bool? isCpp;
         private bool? isCSharp;
@@ -43,17 +38,17 @@ namespace IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement
         /// Compares by reference against the wrapped DTE project, so it matches only the same COM
         /// object this wrapper was built with.
         /// </summary>
-        internal bool Is(global::EnvDTE.Project project)
+        internal bool Is(EnvDTE.Project project)
         {
             return this.project == project;
         }
-        public VisualStudioProject(VisualStudioManager manager, global::EnvDTE.Project project) : base()
+        public VisualStudioProject(VisualStudioManager manager, EnvDTE.Project project)
         {
             // Both arguments are checked before RhapsodyData is built, because that constructor
             // reads manager.Logger and needs the project.
-            this.project = Utils.ThrowIfNull<global::EnvDTE.Project>(project, "project", "VisualStudioProject");
-            this.manager = Utils.ThrowIfNull<VisualStudioManager>(manager, "manager", "VisualStudioProject");
-            this.rhapsodyData = new global::IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement.RhapsodyData(project, manager.Logger);
+            this.project = Utils.ThrowIfNull(project, "project", "VisualStudioProject");
+            this.manager = Utils.ThrowIfNull(manager, "manager", "VisualStudioProject");
+            this.rhapsodyData = new RhapsodyData(project, manager.Logger);
         }
         /// <summary>
         /// Returns an empty string rather than null when the project is not connected, so callers
@@ -65,7 +60,7 @@ namespace IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement
             {
                 return this.rhapsodyData.ConfigurationGuid;
             }
-            return global::System.String.Empty;
+            return string.Empty;
         }
         public string Name
         {
@@ -92,14 +87,14 @@ namespace IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement
         {
             get
             {
-                return global::System.IO.Path.GetDirectoryName(this.project.FileName);
+                return Path.GetDirectoryName(this.project.FileName);
             }
         }
         public bool IsConnectedToRhapsody()
         {
             return this.manager.IsConnectedToRhapsody(this.project);
         }
-        public global::IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement.IRhapsodyData RhapsodyData
+        public IRhapsodyData RhapsodyData
         {
             get
             {
@@ -118,7 +113,7 @@ namespace IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement
                 if(Utils.NotEmpty(this.rhapsodyData.RelativeOrAbsoluteProjectPath))
                 {
                     string path = this.rhapsodyData.RelativeOrAbsoluteProjectPath;
-                    if(global::System.IO.Path.IsPathRooted(path))
+                    if(Path.IsPathRooted(path))
                     {
                         return path;
                     }
@@ -130,9 +125,9 @@ namespace IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement
                     {
                         dir += "\\";
                     }
-                    return global::System.IO.Path.GetFullPath(dir + path);
+                    return Path.GetFullPath(dir + path);
                 }
-                return global::System.String.Empty;
+                return string.Empty;
             }
         }
         /// <summary>
@@ -178,11 +173,11 @@ namespace IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement
         {
             return this.manager.CppPrecompilerHeaderInclude(this.project);
         }
-        public void ConnectToRhapsodyCorCpp(string ConfigurationGuid, string ConfigurationFullName, string RelativeOrAbsoluteProjectPath, global::IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement.VsRhapsodyLangauge language, string[] SpecificationExtensions, string[] ImplementationExtensions)
+        public void ConnectToRhapsodyCorCpp(string ConfigurationGuid, string ConfigurationFullName, string RelativeOrAbsoluteProjectPath, VsRhapsodyLangauge language, string[] SpecificationExtensions, string[] ImplementationExtensions)
         {
             this.manager.ConnectToRhapsodyCorCpp(this.project, this.rhapsodyData, ConfigurationGuid, ConfigurationFullName, RelativeOrAbsoluteProjectPath, language, SpecificationExtensions, ImplementationExtensions);
         }
-        public void ConnectToRhapsodyCSharp(string ConfigurationGuid, string ConfigurationFullName, string RelativeOrAbsoluteProjectPath, global::IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement.VsRhapsodyLangauge language)
+        public void ConnectToRhapsodyCSharp(string ConfigurationGuid, string ConfigurationFullName, string RelativeOrAbsoluteProjectPath, VsRhapsodyLangauge language)
         {
             this.manager.ConnectToRhapsodyCSharp(this.project, this.rhapsodyData, ConfigurationGuid, ConfigurationFullName, RelativeOrAbsoluteProjectPath, language);
         }
@@ -196,9 +191,9 @@ namespace IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement
         {
             string[] files = this.manager.GetCorCppFilesForExport(this.project);
             string[] extensions = specExtensions.Union(implExtensions).ToArray();
-            return files.Where(x => extensions.Contains(global::System.IO.Path.GetExtension(x).ToLower())).ToArray();
+            return files.Where(x => extensions.Contains(Path.GetExtension(x).ToLower())).ToArray();
         }
-        public global::IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement.IDocument[] GetCorCppFiles(string[] specificationExtensions, string[] implementationExtensions)
+        public IDocument[] GetCorCppFiles(string[] specificationExtensions, string[] implementationExtensions)
         {
             return this.manager.GetCorCppFiles(this.project, this, specificationExtensions, implementationExtensions);
         }
@@ -218,7 +213,7 @@ namespace IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement
         {
             return this.manager.ChangeTo64Bit(this.project);
         }
-        public void SetCppBuildSettings(string[] additionalIncludes, string[] preprocessorDefs, global::IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement.VisualStudioCppExceptionHandling exceptionHandling, string[] additionalLibraryDirectories, string[] additionalDependencies, string[] buildDependencies)
+        public void SetCppBuildSettings(string[] additionalIncludes, string[] preprocessorDefs, VisualStudioCppExceptionHandling exceptionHandling, string[] additionalLibraryDirectories, string[] additionalDependencies, string[] buildDependencies)
         {
             this.manager.SetCppBuildSettings(this.project, this.rhapsodyData, additionalIncludes, preprocessorDefs, exceptionHandling, additionalLibraryDirectories, additionalDependencies, buildDependencies);
         }
@@ -253,7 +248,7 @@ namespace IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement
             {
                 // The extension is lower-cased but the stored lists are not, so a stored ".H"
                 // never matches.
-                string ext = global::System.IO.Path.GetExtension(fileName).ToLower();
+                string ext = Path.GetExtension(fileName).ToLower();
                 if(this.rhapsodyData.SpecificationExtensions != null && this.rhapsodyData.SpecificationExtensions.Contains(ext))
                 {
                     return true;
@@ -265,7 +260,7 @@ namespace IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement
             }
             return false;
         }
-        public bool GetCorCppEntryPoint(out string entryPoint, out global::IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement.VsBuildTargetType componentType, out string platformName)
+        public bool GetCorCppEntryPoint(out string entryPoint, out VsBuildTargetType componentType, out string platformName)
         {
             return this.manager.GetCorCppEntryPoint(this.project, out entryPoint, out componentType, out platformName);
         }
