@@ -12,8 +12,6 @@ namespace IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement
 	/// </summary>
 	class ProjectsCollection
 	{
-		private const string SolutionFolderKind = "{66A26720-8FB5-11D2-AA7E-00C04F688DDE}";
-
 		private readonly DTE2 app;
 		private readonly VisualStudioManager manager;
 		private readonly object syncRoot = new object();
@@ -44,7 +42,7 @@ namespace IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement
 
 		private static void collect(Project project, List<Project> found)
 		{
-			if(project.Kind != SolutionFolderKind)
+			if(project.Kind != Constants.vsProjectKindSolutionItems)
 			{
 				found.Add(project);
 			}

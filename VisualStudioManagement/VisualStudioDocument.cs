@@ -12,8 +12,8 @@ namespace IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement
 
 		public VisualStudioDocument(EnvDTE.Document document, IProject project)
 		{
-			this.document = Utils.ThrowIfNull(document, "document", "VisualStudioDocument") as EnvDTE.Document;
-			this.project = Utils.ThrowIfNull(project, "project", "VisualStudioDocument") as IProject;
+			this.document = Utils.ThrowIfNull(document, "document", "VisualStudioDocument");
+			this.project = Utils.ThrowIfNull(project, "project", "VisualStudioDocument");
 			// The key is lower-cased, so two paths differing only in letter case map to the same
 			// key, e.g. "App;C:\Src\A.cpp" becomes "app;c:\src\a.cpp".
 			key = project.UniqueName.ToLower() + ";" + document.FullName.ToLower();

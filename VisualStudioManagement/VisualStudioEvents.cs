@@ -59,7 +59,7 @@ namespace IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement
 					{
 						// Only DocumentClosing handler failures are caught and traced; the other
 						// queued actions let exceptions from subscribers propagate.
-						logger.Trace("Failed to invoke DocumentClosing event, due to the exception: " + ex.Message); ;
+						logger.Trace("Failed to invoke DocumentClosing event, due to the exception: " + ex.Message);
 					}
 				});
 			}

@@ -41,16 +41,14 @@ namespace IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement
 		{
 			System.Uri fileUri = new System.Uri(path);
 			System.Uri referencePath = new System.Uri(prefix + System.IO.Path.DirectorySeparatorChar);
-			
-			string rp = referencePath.MakeRelativeUri(fileUri).ToString();
 
-			return rp;
+			return referencePath.MakeRelativeUri(fileUri).ToString();
 		}
 
 		internal VisualStudioFile(string fullPath, IProject project)
 		{
 			this.fullPath = fullPath;
-			this.project = Utils.ThrowIfNull(project, "project", "VisualStudioFile") as IProject;
+			this.project = Utils.ThrowIfNull(project, "project", "VisualStudioFile");
 			key = project.UniqueName.ToLower() + ";" + fullPath.ToLower();
 		}
 
@@ -62,7 +60,7 @@ namespace IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement
 		{
 			this.fullPath = fullPath;
 			this.relativePath = relativePath;
-			this.project = Utils.ThrowIfNull(project, "project", "VisualStudioFile") as IProject;
+			this.project = Utils.ThrowIfNull(project, "project", "VisualStudioFile");
 			key = project.UniqueName.ToLower() + ";" + fullPath.ToLower();
 		}
 

@@ -271,8 +271,7 @@ namespace IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement
     //--------------------------------- Get projects --------------------------------------
     public IProject[] GetProjects()
     {
-      var result = projects.All();
-      return result;
+      return projects.All();
     }
     //--------------------------------- IsConnected --------------------------------------
     public bool IsConnected(params string[] projectNames)
@@ -288,14 +287,12 @@ namespace IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement
     //--------------------------------- Get connected projects -----------------------------
     public IProject[] GetConnectedProjects()
     {
-      var result = projects.AllConnected();
-      return result;
+      return projects.AllConnected();
     }
     //--------------------------------- Get disconnected projects -----------------------
     public IProject[] GetDisconnectedProjects()
     {
-      var result = projects.AllDisconnected();
-      return result;
+      return projects.AllDisconnected();
     }
     //--------------------------------- Has connected projects -----------------------------
     public bool HasConnectedProjects()
@@ -642,20 +639,20 @@ namespace IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement
       // It%s necessary to recursively search through the project because the source files might be deeper in the hierarchy.
 
       // sub project (kind = CPP/HPP/CS subproject), we need to check this folder recursively
-      if (item.Kind == "{EA6618E8-6E24-4528-94BE-6889FE16485C}")
+      if (item.Kind == Constants.vsProjectItemKindSubProject)
       {
         if (item.SubProject != null)
           collectFilesForExport(item.SubProject, files);
       }
       // folders 
-      else if (item.Kind == "{6BB5F8EF-4483-11D3-8BCF-00C04F8EC28C}"
-        || item.Kind == "{6BB5F8F0-4483-11D3-8BCF-00C04F8EC28C}"
+      else if (item.Kind == Constants.vsProjectItemKindPhysicalFolder
+        || item.Kind == Constants.vsProjectItemKindVirtualFolder
       ) {
         foreach (ProjectItem inner in item.ProjectItems)
           collectFilesForExport(inner, files);
       }
       // files
-      else if (item.Kind == "{6BB5F8EE-4483-11D3-8BCF-00C04F8EC28C}")
+      else if (item.Kind == Constants.vsProjectItemKindPhysicalFile)
       {
         getFilesForExport(item, files);
       }
@@ -828,7 +825,7 @@ namespace IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement
         {
           // Only file items are matched by path; every item with children is still searched
           // recursively, so the first match in depth order wins.
-          if (i.Kind == "{6BB5F8EE-4483-11D3-8BCF-00C04F8EC28C}" && i.FileCount > 0)
+          if (i.Kind == Constants.vsProjectItemKindPhysicalFile && i.FileCount > 0)
           {
             for (short j = 1; j <= i.FileCount; ++j)
             {
@@ -1080,7 +1077,7 @@ namespace IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement
             else
             {
               logger.Trace($"Opening the file '{path}'.");
-              doc = projectItem.Open("{7651A703-06E5-11D1-8EBD-00A0C90F26EA}").Document;
+              doc = projectItem.Open(Constants.vsViewKindTextView).Document;
               doc?.Activate();
             }
 
@@ -1195,8 +1192,8 @@ namespace IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement
         if (disposed) return false;
 
         var proj = project.ProjectItems.Cast<ProjectItem>().FirstOrDefault(x =>
-          (x.Kind == "{6BB5F8EF-4483-11D3-8BCF-00C04F8EC28C}"
-           || x.Kind == "{6BB5F8F0-4483-11D3-8BCF-00C04F8EC28C}")
+          (x.Kind == Constants.vsProjectItemKindPhysicalFolder
+           || x.Kind == Constants.vsProjectItemKindVirtualFolder)
           && x.Name == folder);
 
         if (proj != null)
