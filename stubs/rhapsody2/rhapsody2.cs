@@ -2,7 +2,7 @@
 // extension references as it would reference the tool's interop assembly. Only the interfaces and
 // members the extension calls are declared. As in an imported type library, each RPxxx interface
 // stands for the coclass and converts to its IRPxxx interface. Collections are 1-based.
-// IRPApplication itself is declared in the extension (003 rhapsody2/IRPApplication.cs).
+// IRPApplication itself is declared in the extension (rhapsody2/IRPApplication.cs).
 using System;
 using System.Collections;
 
