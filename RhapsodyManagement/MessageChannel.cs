@@ -148,7 +148,7 @@ namespace IBM.Rhapsody.VisualStudioExtension.RhapsodyManagement
         private const string RHAPSODY_EVENT_PROJECT_CLOSED = "ProjectClosed";
         private const string RHAPSODY_EVENT_RHAPSODY_CLOSED = "RhapsodyClosed";
         private const string RHAPSODY_EVENT_ACTIVE_CONFIG_SET = "ActiveConfigSet";
-        private const string RHAPSODY_EVENT_ACITVE_COMPONENT_SET = "ActiveCompSet";
+        private const string RHAPSODY_EVENT_ACTIVE_COMPONENT_SET = "ActiveCompSet";
         #endregion //Notification message
 
         #region Mode values
@@ -506,7 +506,7 @@ namespace IBM.Rhapsody.VisualStudioExtension.RhapsodyManagement
                     factory.AddMessage(() => factory.InvokeNotifyRhapsodyClosed(instance)); break;
                 case RHAPSODY_EVENT_ACTIVE_CONFIG_SET:
                     factory.AddMessage(() => factory.InvokeNotifyActiveConfigurationChanged(instance)); break;
-                case RHAPSODY_EVENT_ACITVE_COMPONENT_SET:
+                case RHAPSODY_EVENT_ACTIVE_COMPONENT_SET:
                     factory.AddMessage(() => factory.InvokeNotifyActiveComponentChanged(instance)); break;
                 default:
                     // The default branch returns so that discarded events are not also traced as
