@@ -97,8 +97,8 @@ namespace IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement
         string CppEntryPoint();
         bool CorCppHasEntryPoint();
         string CppPrecompilerHeaderInclude();
-        void ConnectToRhapsodyCorCpp(string ConfigurationGuid, string ConfigurationFullName, string RelativeOrAbsoluteProjectPath, VsRhapsodyLangauge RhapsodyLaguage, string[] SpecificationExtensions, string[] ImplementationExtensions);
-        void ConnectToRhapsodyCSharp(string ConfigurationGuid, string ConfigurationFullName, string RelativeOrAbsoluteProjectPath, VsRhapsodyLangauge RhapsodyLaguage);
+        void ConnectToRhapsodyCorCpp(string ConfigurationGuid, string ConfigurationFullName, string RelativeOrAbsoluteProjectPath, VsRhapsodyLangauge language, string[] SpecificationExtensions, string[] ImplementationExtensions);
+        void ConnectToRhapsodyCSharp(string ConfigurationGuid, string ConfigurationFullName, string RelativeOrAbsoluteProjectPath, VsRhapsodyLangauge language);
         /// <summary>
         /// The extension lists filter the file names the manager returns. Matching is on the
         /// lower-cased extension.

@@ -362,12 +362,12 @@ namespace IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement
               {
                 // A build starts only when none is running; Full cleans first, then builds the
                 // single project under "Configuration|Platform".
-                var builDone = vsBuildState.vsBuildStateNotStarted ==
+                var buildDone = vsBuildState.vsBuildStateNotStarted ==
                                buildOperation.BuildState ||
                                vsBuildState.vsBuildStateDone ==
                                buildOperation.BuildState;
 
-                if (builDone)
+                if (buildDone)
                 {
                   if (buildType == VisualStudioBuildType.Clean)
                     buildOperation.Clean(false);
@@ -1241,12 +1241,12 @@ namespace IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement
         if (activeSolutionConfiguration.PlatformName != "x64")
         {
           // Set the active platform to x64
-          string activeConfiguratioName = activeSolutionConfiguration.Name;
+          string activeConfigurationName = activeSolutionConfiguration.Name;
           foreach (SolutionConfiguration2 config in ((Solution) project.DTE.Solution).SolutionBuild.SolutionConfigurations)
           {
-            if (config.Name == activeConfiguratioName && config.PlatformName == "x64")
+            if (config.Name == activeConfigurationName && config.PlatformName == "x64")
             {
-              logger.Trace("Setting active configuration to " + activeConfiguratioName + " | x64");
+              logger.Trace("Setting active configuration to " + activeConfigurationName + " | x64");
               config.Activate();
               break;
             }
@@ -1353,10 +1353,10 @@ namespace IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement
           {
             foreach (VCFile file in (IVCCollection) vcProject.Files)
             {
-              var fileExtenstion = file.Extension.ToLower();
+              var fileExtension = file.Extension.ToLower();
               // Extensions are lowered before matching, so the extension lists are expected in
               // lower case.
-              if (specificationExtensions.Contains(fileExtenstion) || implementationExtensions.Contains(fileExtenstion))
+              if (specificationExtensions.Contains(fileExtension) || implementationExtensions.Contains(fileExtension))
                 result.Add(new VisualStudioFile(file.FullPath, file.RelativePath, visualStudioProject));
             }
           }
