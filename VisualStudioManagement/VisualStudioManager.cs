@@ -1235,14 +1235,14 @@ namespace IBM.Rhapsody.VisualStudioExtension.VisualStudioManagement
           project.ConfigurationManager.AddPlatform("x64", "Win32", false);
         }
 
-        var activeSolutionConfiguration = ((Solution) project.DTE.Solution).SolutionBuild.ActiveConfiguration as SolutionConfiguration2;
+        var activeSolutionConfiguration = project.DTE.Solution.SolutionBuild.ActiveConfiguration as SolutionConfiguration2;
         // Activates the solution configuration with the same name on x64; if none exists the
         // active one is kept. Returns false in every case.
         if (activeSolutionConfiguration.PlatformName != "x64")
         {
           // Set the active platform to x64
           string activeConfigurationName = activeSolutionConfiguration.Name;
-          foreach (SolutionConfiguration2 config in ((Solution) project.DTE.Solution).SolutionBuild.SolutionConfigurations)
+          foreach (SolutionConfiguration2 config in project.DTE.Solution.SolutionBuild.SolutionConfigurations)
           {
             if (config.Name == activeConfigurationName && config.PlatformName == "x64")
             {
