@@ -329,64 +329,64 @@ namespace IBM.Rhapsody.VisualStudioExtension.Tasks
 
             // Each project is handled on its own: a failed connection skips only that project, and
             // export failures are logged without stopping the loop.
-            foreach (var pro in requests)
+            foreach (var request in requests)
             {
                 if(connectToRhapsody)
                 {
-                    if (!ConnectToRhapsodyTask.connectProject(visualStudio, pro.rhapsody, pro.project, pro.config, false))
+                    if (!ConnectToRhapsodyTask.connectProject(visualStudio, request.rhapsody, request.project, request.config, false))
                     {
-                        visualStudio.Logger.Error(string.Format("Export of the project '{0}' failed. Failed to connect the project with the Rhapsody configuration.", pro.project.Name));
+                        visualStudio.Logger.Error(string.Format("Export of the project '{0}' failed. Failed to connect the project with the Rhapsody configuration.", request.project.Name));
                         continue;
                     }
                 }
 
                 if (shouldExportManually())
                 {
-                    if (pro.IsCorCpp)
+                    if (request.IsCorCpp)
                     {
-                        if (pro.rhapsody.ExportCppProjectManually(pro.cpp_request))
+                        if (request.rhapsody.ExportCppProjectManually(request.cpp_request))
                         {
-                            visualStudio.Logger.Info(string.Format("Manual export of the project '{0}' to Rhapsody succeeded.", pro.project.Name));
+                            visualStudio.Logger.Info(string.Format("Manual export of the project '{0}' to Rhapsody succeeded.", request.project.Name));
                         }
                         else
                         {
-                            visualStudio.Logger.Error(string.Format("Manual export of the project '{0}' to Rhapsody failed.", pro.project.Name));
+                            visualStudio.Logger.Error(string.Format("Manual export of the project '{0}' to Rhapsody failed.", request.project.Name));
                         }
                     }
-                    else if(pro.IsCSharp)
+                    else if(request.IsCSharp)
                     {
-                        if (pro.rhapsody.ExportCSharpProjectManually(pro.csharp_request))
+                        if (request.rhapsody.ExportCSharpProjectManually(request.csharp_request))
                         {
-                            visualStudio.Logger.Info(string.Format("Manual export of the project '{0}' to Rhapsody succeeded.", pro.project.Name));
+                            visualStudio.Logger.Info(string.Format("Manual export of the project '{0}' to Rhapsody succeeded.", request.project.Name));
                         }
                         else
                         {
-                            visualStudio.Logger.Error(string.Format("Manual export of the project '{0}' to Rhapsody failed.", pro.project.Name));
+                            visualStudio.Logger.Error(string.Format("Manual export of the project '{0}' to Rhapsody failed.", request.project.Name));
                         }
                     }
                 }
                 else
                 {
-                    if (pro.IsCorCpp)
+                    if (request.IsCorCpp)
                     {
-                        if (pro.rhapsody.ExportCppProject(pro.cpp_request))
+                        if (request.rhapsody.ExportCppProject(request.cpp_request))
                         {
-                            visualStudio.Logger.Info(string.Format("Export of the project '{0}' to Rhapsody succeeded.", pro.project.Name));
+                            visualStudio.Logger.Info(string.Format("Export of the project '{0}' to Rhapsody succeeded.", request.project.Name));
                         }
                         else
                         {
-                            visualStudio.Logger.Error(string.Format("Export of the project '{0}' to Rhapsody failed.", pro.project.Name));
+                            visualStudio.Logger.Error(string.Format("Export of the project '{0}' to Rhapsody failed.", request.project.Name));
                         }
                     }
-                    else if(pro.IsCSharp)
+                    else if(request.IsCSharp)
                     {
-                        if (pro.rhapsody.ExportCSharpProject(pro.csharp_request))
+                        if (request.rhapsody.ExportCSharpProject(request.csharp_request))
                         {
-                            visualStudio.Logger.Info(string.Format("Export of the project '{0}' to Rhapsody succeeded.", pro.project.Name));
+                            visualStudio.Logger.Info(string.Format("Export of the project '{0}' to Rhapsody succeeded.", request.project.Name));
                         }
                         else
                         {
-                            visualStudio.Logger.Error(string.Format("Export of the project '{0}' to Rhapsody failed.", pro.project.Name));
+                            visualStudio.Logger.Error(string.Format("Export of the project '{0}' to Rhapsody failed.", request.project.Name));
                         }
                     }
                 }                

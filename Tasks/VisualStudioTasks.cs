@@ -497,21 +497,21 @@ namespace IBM.Rhapsody.VisualStudioExtension.Tasks
                                     HashSet<string> genRhapsodyHash =
                                             new HashSet<string>();
 
-                                    foreach (string ff in rhp.GetGeneratedFiles(configGuid))
+                                    foreach (string file in rhp.GetGeneratedFiles(configGuid))
                                     {
-                                        if (Utils.NotEmpty(ff))
+                                        if (Utils.NotEmpty(file))
                                         {
                                             // Forward slashes become backslashes and case is
                                             // dropped so that "A/b.h" and "a\B.H" count as one
                                             // file; the first spelling seen is the one kept in
                                             // genFiles.
-                                            string xx = ff.Replace("/", "\\").ToLower();
+                                            string key = file.Replace("/", "\\").ToLower();
 
-                                            if (!genRhapsodyHash.Contains(xx))
+                                            if (!genRhapsodyHash.Contains(key))
                                             {
                                                 // Does not have duplicates, without different capitalization.
-                                                genRhapsodyHash.Add(xx);
-                                                genFiles.Add(ff);
+                                                genRhapsodyHash.Add(key);
+                                                genFiles.Add(file);
                                             }
                                         }
                                     }
