@@ -34,8 +34,6 @@ namespace IBM.Rhapsody.VisualStudioExtension
             return selected.ToArray();
         }
 
-        private const string PhysicalFileKind = "{6BB5F8EE-4483-11D3-8BCF-00C04F8EC28C}";
-
         private static void CollectFiles(ProjectItem item, List<SelectedFile> files)
         {
             if (item == null)
@@ -45,7 +43,7 @@ namespace IBM.Rhapsody.VisualStudioExtension
 
             // Only physical files are collected. Folders and filters are walked for their children
             // only, and an item with several file names adds one entry per name.
-            if (item.Kind == PhysicalFileKind)
+            if (item.Kind == Constants.vsProjectItemKindPhysicalFile)
             {
                 // get_FileNames counts from 1, up to FileCount.
                 for (short i = 1; i <= item.FileCount; i++)
