@@ -19,6 +19,7 @@ namespace Example
     {
         private readonly Thread uiThread;
         private Form mainForm;
+        private SynchronizationContext uiContext;
         private VisualStudio vs;
         private Package package;
         private RhapsodyStandIn.Application rhapsody;
@@ -49,6 +50,7 @@ namespace Example
                 {
                     mainForm = new Form { Text = "Visual Studio", Width = 800, Height = 600 };
                     mainForm.CreateControl();
+                    uiContext = SynchronizationContext.Current;
                     vs = new VisualStudio(mainForm);
                     vs.Quitting += () => new Thread(Dispose).Start();
                     mainForm.Show();
@@ -220,7 +222,9 @@ namespace Example
                         package.Dispose();
                         mainForm.Close();
                     }));
-                    uiThread.Join();
+                    // A modal loop that a cancelled dialog is still unwinding may take the quit for itself: ask the outer loop again.
+                    while (!uiThread.Join(100))
+                        uiContext.Post(x => Application.ExitThread(), null);
                     Quit = true;
                 }
             }
