@@ -19,7 +19,8 @@ namespace Example
     {
         private readonly Thread uiThread;
         private Form mainForm;
-        private SynchronizationContext uiContext;
+        private Form quitForm;
+        private ApplicationContext context;
         private VisualStudio vs;
         private Package package;
         private RhapsodyStandIn.Application rhapsody;
@@ -50,7 +51,9 @@ namespace Example
                 {
                     mainForm = new Form { Text = "Visual Studio", Width = 800, Height = 600 };
                     mainForm.CreateControl();
-                    uiContext = SynchronizationContext.Current;
+                    // A hidden window of this thread, through which Dispose can ask its message loop to quit once the main form is gone.
+                    quitForm = new Form();
+                    _ = quitForm.Handle;
                     vs = new VisualStudio(mainForm);
                     vs.Quitting += () => new Thread(Dispose).Start();
                     mainForm.Show();
@@ -68,7 +71,7 @@ namespace Example
                 }
                 started.Set();
                 if (failure == null)
-                    Application.Run(mainForm);
+                    Application.Run(context = new ApplicationContext(mainForm));
             });
             uiThread.SetApartmentState(ApartmentState.STA);
             uiThread.Start();
@@ -222,9 +225,14 @@ namespace Example
                         package.Dispose();
                         mainForm.Close();
                     }));
-                    // A modal loop that a cancelled dialog is still unwinding may take the quit for itself: ask the outer loop again.
+                    // Closed while a cancelled dialog's message loop is still unwinding, the main form asks no
+                    // quit of the outer loop: the hidden window's quit does, once the outer loop is current.
                     while (!uiThread.Join(100))
-                        uiContext.Post(x => Application.ExitThread(), null);
+                        quitForm.BeginInvoke((MethodInvoker)(() =>
+                        {
+                            context.MainForm = quitForm;
+                            context.ExitThread();
+                        }));
                     Quit = true;
                 }
             }
